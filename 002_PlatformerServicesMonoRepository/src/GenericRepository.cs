@@ -1,0 +1,39 @@
+using System;
+using System.Threading.Tasks;
+using Microsoft.Azure.Cosmos;
+
+namespace PlatformerServicesMono.Repository
+{
+    /// <summary>
+    /// Base class that binds a repository to one container of the "lanrevo" database, chosen through
+    /// the constructor argument.
+    /// </summary>
+    public class GenericRepository<T>
+    {
+        protected Container _container;
+
+        protected const string DatabaseId = "lanrevo";
+
+        public GenericRepository(string containerId)
+        {
+            _container = SharedAzureResources.Instance.CosmosClient.GetContainer(DatabaseId, containerId);
+        }
+
+        /// <summary>
+        /// Returns the stored document. On any failure the exception is swallowed and the input
+        /// item is returned, so callers cannot tell a failure apart from a success.
+        /// </summary>
+        public async Task<T> CreateRecord(T item)
+        {
+            try
+            {
+                var dataPoint = await _container.CreateItemAsync(item);
+                return dataPoint.Resource;
+            }
+            catch (Exception)
+            {
+                return await Task.FromResult(item);
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace MideRo.Logics
+{
+    public enum ModelTransparencyKind
+    {
+        Standard,
+        OnlyInModels
+    }
+}
