@@ -532,7 +532,7 @@ namespace MideRo.Logics
             return modelsList;
         }
  
-        public List<Texture2D> FillLeavesList(Leaf.LeafKinds kinds)
+        public List<Texture2D> FillLeavesList(Graphics.Leaf.LeafKinds kinds)
         {
             var texturesList = new List<Texture2D>();
             // Twelve animation frames, named frame_000 to frame_011: the "0" in the path plus a

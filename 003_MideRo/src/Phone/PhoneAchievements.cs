@@ -2,7 +2,6 @@ using System;
 using MideRo.FileManager;
 using MideRo.Logics;
 using MideRo.Notifications;
-using MideRo.ProfileInformation;
 using MideRo.Phone.Abstract;
 using MideRo.Phone.Android;
 

@@ -1,5 +1,4 @@
 using System;
-using MideRo.Game;
 using MideRo.Logics;
 using MideRo.Others;
 using MideRo.Phone;

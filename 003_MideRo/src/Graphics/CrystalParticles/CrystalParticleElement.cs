@@ -62,7 +62,7 @@ namespace MideRo.Graphics.CrystalParticles
         /// <summary>
         /// Reuses a pooled element for a new crystal; item is not read.
         /// </summary>
-        public void SetActive(Vector3 position, World.Doodad item, CrystalParticleKinds kind, int doodadId)
+        public void SetActive(Vector3 position, Doodad item, CrystalParticleKinds kind, int doodadId)
         {
             this.DoodadId = doodadId;
             IsActive = true;

@@ -185,7 +185,7 @@ namespace MideRo.Graphics.Leaf
             Guid = Guid.NewGuid();
         }
 
-        internal void UpdateIsVisible(Camera.Camera cam, Level level)
+        internal void UpdateIsVisible(Camera cam, Level level)
         {
             IsVisible = true;
             //cant draw basing on near/far values since the earth surface is curved

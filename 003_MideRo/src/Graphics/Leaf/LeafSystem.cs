@@ -41,7 +41,7 @@ namespace MideRo.Graphics.Leaf
         /// </summary>
         private LeafElement[] _leafElements;
         private readonly List<LeafElement> _leafElementsTemp;
-        private readonly Camera.Camera _camera;
+        private readonly Camera _camera;
         private readonly Effect _billboardEffect;
         private readonly GraphicsDevice _device;
         private readonly List<Texture2D> _greenLeafTextures;
@@ -62,7 +62,7 @@ namespace MideRo.Graphics.Leaf
             return GetType().Name;
         }
 
-        public LeafSystem(Level level, Camera.Camera camera, LeavesOnGroundSystem leavesOnGroundSystem, List<Texture2D> greenLeafTextures, List<Texture2D> yellowLeafTextures, List<Texture2D> brownLeafTextures, Effect bbEffect, GraphicsDevice device)
+        public LeafSystem(Level level, Camera camera, LeavesOnGroundSystem leavesOnGroundSystem, List<Texture2D> greenLeafTextures, List<Texture2D> yellowLeafTextures, List<Texture2D> brownLeafTextures, Effect bbEffect, GraphicsDevice device)
         {
             _level = level;
             _camera = camera;

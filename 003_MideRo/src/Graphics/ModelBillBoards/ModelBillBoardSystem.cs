@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MideRo.Graphics.Abstract;
-using MideRo.Graphics.Camera;
 using MideRo.Logics;
 using MideRo.Player;
 using Microsoft.Xna.Framework;
@@ -29,7 +28,7 @@ namespace MideRo.Graphics.ModelBillBoards
         private EffectParameter _fogFarParameter;
         private EffectTechnique _billboardTechnique;
         private readonly List<ModelBillBoardElement> _billBoardElements;
-        private readonly Camera.Camera _camera;
+        private readonly Camera _camera;
         private readonly Effect _billboardEffect;
         private readonly GraphicsDevice _device;
         private readonly Level _level;
@@ -45,7 +44,7 @@ namespace MideRo.Graphics.ModelBillBoards
             return GetType().Name;
         }
 
-        public ModelBillBoardSystem(Level level, Camera.Camera camera, Effect effect, GraphicsDevice device)
+        public ModelBillBoardSystem(Level level, Camera camera, Effect effect, GraphicsDevice device)
         {
             _level = level;
             _camera = camera;

@@ -9,9 +9,7 @@ using MideRo.Others;
 using MideRo.Others.Milkshape;
 using MideRo.Phone;
 using MideRo.Player;
-using MideRo.Screens.GameplayScreen;
 using MideRo.Screens.LoadingScreen;
-using MideRo.Screens.StartScreen;
 using MideRo.World;
 using MideRo.World.Serialization;
 using Microsoft.Xna.Framework;
@@ -69,9 +67,9 @@ namespace MideRo.Screens.Manager
 
         public Texture2D LogoTexture { get; private set; }
 
-        public StartScreen.StartScreen StartScreen { get; set; }
+        public StartScreen StartScreen { get; set; }
 
-        public GameplayScreen.GameplayScreen GamePlayScreen { get; set; }
+        public GameplayScreen GamePlayScreen { get; set; }
 
 
         public MilkshapeModel Model { get; set; }
