@@ -1429,7 +1429,7 @@ namespace MideRo.Player
         {
             this._level.Timer.Stop();
             this.ScreenManager.CurrentScreen = Screens.Screens.PauseScreen;
-            this.ScreenManager.AddScreen(new PauseMenuScreen(device));
+            this.ScreenManager.AddScreen(new PauseMenuScreen(device), PlayerIndex.One);
         }
 
         public int DiamondCount { get; private set; }
@@ -2690,7 +2690,7 @@ namespace MideRo.Player
                                 ScreenManager.GamePlayScreen = new GameplayScreen(ScreenManager, nextLevelPath, LevelKind.Regular, true);
                             }
 
-                            LoadingScreen.LoadingScreen.Load(ScreenManager, true, PlayerIndex.One, ScreenManager.GamePlayScreen);
+                            Screens.LoadingScreen.LoadingScreen.Load(ScreenManager, true, PlayerIndex.One, ScreenManager.GamePlayScreen);
                         }
                     }
                     else
@@ -2732,14 +2732,14 @@ namespace MideRo.Player
                         UnlockAchievementForLevel(this._level.Metadata.LevelId);
 
                         ScreenManager.CurrentScreen = Screens.Screens.HighScoresConfirmation;
-                        ScreenManager.AddScreen(new HighScoresConfirmationScreen(isCampaignMode, nextLevelId));
+                        ScreenManager.AddScreen(new HighScoresConfirmationScreen(isCampaignMode, nextLevelId), PlayerIndex.One);
                     }
                 }
                 else if (nextLevelId == -1 && isCampaignMode)
                 {
                     ScreenManager.RemoveScreen(ScreenManager.GamePlayScreen);
 
-                    LoadingScreen.LoadingScreen.Load(ScreenManager, true, null, new BackgroundScreen(ScreenManager), new MainMenuScreen(ScreenManager, true), new CreditsScreen(ScreenManager));
+                    Screens.LoadingScreen.LoadingScreen.Load(ScreenManager, true, null, new BackgroundScreen(ScreenManager), new MainMenuScreen(ScreenManager, true), new CreditsScreen(ScreenManager));
 
                     ScreenManager.GamePlayScreen = null;
                 }

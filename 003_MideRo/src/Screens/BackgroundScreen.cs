@@ -325,7 +325,7 @@ namespace MideRo.Screens
 
 					SpriteBatch.Draw(_fullSceneTexture, _fullSceneRectangle, Microsoft.Xna.Framework.Color.White);
 
-					DrawInterface(gameTime);
+					DrawInterface(gameTime, null);
 
 					SpriteBatch.End();
 
@@ -336,7 +336,7 @@ namespace MideRo.Screens
 				}
 				else
 				{
-					DrawInterface(gameTime);
+					DrawInterface(gameTime, null);
 				}
 			}
 		}

@@ -282,7 +282,7 @@ namespace MideRo.Screens
             ScreenManager.BackgroundScreen.StopLogic();
             ScreenManager.GamePlayScreen = new GameplayScreen(_screenManager, menuEntry.LevelPath, menuEntry.LevelMetadata.LevelKind, false);
 
-            LoadingScreen.Load(ScreenManager, true, e.PlayerIndex, ScreenManager.GamePlayScreen);
+            LoadingScreen.LoadingScreen.Load(ScreenManager, true, e.PlayerIndex, ScreenManager.GamePlayScreen);
         }
 
         public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)

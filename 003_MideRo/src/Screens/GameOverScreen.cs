@@ -36,7 +36,7 @@ namespace MideRo.Screens
             
             // A fresh background screen is loaded under the main menu, so the menu has something
             // to draw behind it.
-            LoadingScreen.Load(ScreenManager, true, e.PlayerIndex,
+            LoadingScreen.LoadingScreen.Load(ScreenManager, true, e.PlayerIndex,
                                                     new BackgroundScreen(ScreenManager),
                                                     new MainMenuScreen(ScreenManager, true));
             ScreenManager.GamePlayScreen = null;

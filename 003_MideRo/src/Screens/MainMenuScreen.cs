@@ -290,7 +290,7 @@ namespace MideRo.Screens
 			{
 				// The level choice screen opens on the lowest active non-cut-scene level id.
 				var openMenu = _screenManager.LevelData.Where(x => x.Item2.IsActive && x.Item2.LevelKind != LevelKind.CutScene).Min(d => d.Item2.LevelId);
-				ScreenManager.AddScreen(new ChooseLevelMenuScreen(_screenManager,openMenu), e.PlayerIndex);
+				ScreenManager.AddScreen(new ChooseLevelMenuScreen(_screenManager,openMenu, null), e.PlayerIndex);
 			}
 		}
 

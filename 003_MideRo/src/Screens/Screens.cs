@@ -21,6 +21,7 @@ namespace MideRo.Screens
         WarningProfileExists,
         Credits,
         Promotional,
-        WarningExit
+        WarningExit,
+        None
     }
 }

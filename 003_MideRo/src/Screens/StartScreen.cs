@@ -207,7 +207,7 @@ MyDelegate TestDelegate = new MyDelegate(DoSomething);
                 if (Settings.Instance.Configuration.Launched > 0
                     && Settings.Instance.Configuration.Launched % 3 == 0)
                 {
-                    ScreenManager.AddScreen(new PromotionalScreen(ScreenManager, promoText));
+                    ScreenManager.AddScreen(new PromotionalScreen(ScreenManager, promoText), PlayerIndex.One);
                 }
             }
         }
@@ -250,7 +250,7 @@ MyDelegate TestDelegate = new MyDelegate(DoSomething);
         private void ProcessCloseScreen()
         {
             ScreenManager.RemoveScreen(ScreenManager.StartScreen);
-            ScreenManager.AddScreen(new MainMenuScreen(ScreenManager, false));
+            ScreenManager.AddScreen(new MainMenuScreen(ScreenManager, false), PlayerIndex.One);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace MideRo.Screens.Credits
         {
             // HandleInput acts only while this stays Credits, so changing it elsewhere stops the
             // exit on input.
-            screenManager.CurrentScreen = Manager.Screens.Credits;
+            screenManager.CurrentScreen = Screens.Credits;
 
             _screenManager = screenManager;
 
@@ -75,7 +75,7 @@ namespace MideRo.Screens.Credits
             KeyboardState kbState = Keyboard.GetState();
             GamePadState gpState = GamePad.GetState(PlayerIndex.One);
 
-            if (ScreenManager.CurrentScreen == Manager.Screens.Credits)
+            if (ScreenManager.CurrentScreen == Screens.Credits)
             {
                 // Any touch, key or pad button leaves; the keep-awake set in the constructor must
                 // be turned off here too.
@@ -86,7 +86,7 @@ namespace MideRo.Screens.Credits
                         PhoneHelpersLibrary.Instance.KeepScreenAwakeOff(_screenManager.GameStateManagementGame.AndroidActivity);
                     }
                     this.ExitScreen();
-                    ScreenManager.CurrentScreen = Manager.Screens.MainMenu;
+                    ScreenManager.CurrentScreen = Screens.MainMenu;
                     if (ScreenManager.MainMenuScreen != null)
                     {
                         ScreenManager.MainMenuScreen.ResetInputAllowed();
@@ -109,7 +109,7 @@ namespace MideRo.Screens.Credits
             if (_creditsText.All(x => x.AlphaColor == 0))
             {
                 this.ExitScreen();
-                ScreenManager.CurrentScreen = Manager.Screens.MainMenu;
+                ScreenManager.CurrentScreen = Screens.MainMenu;
             }
 
             base.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);

@@ -21,7 +21,7 @@ namespace MideRo.Screens.HighScores
             : base(LocalizationHelper.GetText(LocalizationStrings.HighScoreLevelCompleted))
         {
             _nextLevelId = nextLevelId;
-            MenuEntry continueEntry = new MenuEntry(Manager.Screens.HighScoresConfirmation, LocalizationHelper.GetText(LocalizationStrings.HighScoreContinue), true);
+            MenuEntry continueEntry = new MenuEntry(Screens.HighScoresConfirmation, LocalizationHelper.GetText(LocalizationStrings.HighScoreContinue), true);
             continueEntry.Selected += ConfirmQuitMessageBoxAccepted;
 
             MenuEntries.Add(continueEntry);

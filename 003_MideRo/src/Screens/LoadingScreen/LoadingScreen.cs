@@ -350,7 +350,7 @@ namespace MideRo.Screens.LoadingScreen
 
                 // Control labels are placed at fixed pixel spots for 480p and 720p only; other
                 // resolutions get no labels.
-                if (_loadingScreenMetadata.Screen == LoadingScreens.Buttons)
+                if (_loadingScreenMetadata.Screen == LoadingScreens.Controls)
                 {
                     if (Settings.ResolutionKind == ResolutionKinds.r480p)
                     {
