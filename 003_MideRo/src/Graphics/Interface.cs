@@ -657,8 +657,8 @@ namespace MideRo.Graphics
             
             // These textures are loaded only by LoadAutorunUI, which must be called before this
             // screen is shown.
-            sprite.Draw(_speedPowerupTexture2D, powerupSpeedPosition, null, null, null, 0f, positionRatio);
-            sprite.Draw(_jumpPowerupTexture2D, powerupJumpPosition, null, null, null, 0f, positionRatio);
+            sprite.Draw(_speedPowerupTexture2D, powerupSpeedPosition, null, Color.White, 0f, Vector2.Zero, positionRatio, SpriteEffects.None, 0f);
+            sprite.Draw(_jumpPowerupTexture2D, powerupJumpPosition, null, Color.White, 0f, Vector2.Zero, positionRatio, SpriteEffects.None, 0f);
 
             sprite.DrawString(_inGameFont, LocalizationHelper.GetText(LocalizationStrings.InfoAutorunSpeed), powerupInfoSpeedPosition,
                               FontColors.White, 0f, Vector2.Zero, 0.6f * positionRatio.X, SpriteEffects.None, 0f);

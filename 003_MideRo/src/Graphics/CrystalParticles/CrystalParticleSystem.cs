@@ -44,7 +44,7 @@ namespace MideRo.Graphics.CrystalParticles
             this._lastUpdated = true;
             this._levHasCrystals = false;
             // Scanned once; a level without crystals makes every update a no-op.
-            foreach (World.Doodad d in this._level.Doodads)
+            foreach (Doodad d in this._level.Doodads)
             {
                 bool isBlue = false;
                 if (IsCrystal(d, out isBlue))

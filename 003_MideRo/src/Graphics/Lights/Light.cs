@@ -43,12 +43,12 @@ namespace MideRo.Graphics.Lights
             {
                 case MideRo.Logics.ItemKind.cherry:
                     {
-                        Color = Color.Red.ToVector4();
+                        Color = Microsoft.Xna.Framework.Color.Red.ToVector4();
                         break;
                     }
                 case MideRo.Logics.ItemKind.diamond:
                     {
-                        Color = Color.CornflowerBlue.ToVector4();
+                        Color = Microsoft.Xna.Framework.Color.CornflowerBlue.ToVector4();
                         break;
                     }
             }

@@ -62,7 +62,7 @@ namespace MideRo.Graphics.SmokeFireParticles
             {
                 particle.System = smokePlumeParticles;
             }
-            else if (particle.ParticleState == SmokeFireParticleState.Explosion)
+            else if (particle.ParticleState == SmokeFireParticleState.Explosions)
             {
                 particle.System = explosionParticles;
             }
@@ -76,7 +76,7 @@ namespace MideRo.Graphics.SmokeFireParticles
             {
                 particle.System = smokePlumeParticles;
             }
-            else if (particle.ParticleState == SmokeFireParticleState.Explosion)
+            else if (particle.ParticleState == SmokeFireParticleState.Explosions)
             {
                 particle.System = explosionParticles;
             }

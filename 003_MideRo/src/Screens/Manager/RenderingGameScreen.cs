@@ -833,15 +833,15 @@ namespace MideRo.Screens.Manager
 
         protected void DrawCommons(GameTime gameTime)
         {
-            Drawings.DrawDoodads(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
-            Drawings.DrawCheckPoints(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
-            Drawings.DrawCheckPointsToRemove(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
-            Drawings.DrawItemsCrates(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
-            Drawings.DrawItemsToRemove(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
+            Drawings.DrawDoodads(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null, false);
+            Drawings.DrawCheckPoints(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null);
+            Drawings.DrawCheckPointsToRemove(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null);
+            Drawings.DrawItemsCrates(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null);
+            Drawings.DrawItemsToRemove(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null);
             Drawings.DrawScraps(gameTime, Scraps, _cam, AmbientLightPower, _technique, _level);
             if (_crowSystem != null)
             {
-                _crowSystem.Draw(_cam, _level, AmbientLightPower, _technique);
+                _crowSystem.Draw(_cam, _level, AmbientLightPower, _technique, null);
             }
         }
 
@@ -913,7 +913,7 @@ namespace MideRo.Screens.Manager
             }
 
             GraphicsDevice.BlendState = BlendState.Additive;
-            if (_fakeShadowSystem != null) _fakeShadowSystem.Draw(_cam, _level, AmbientLightPower, _technique);
+            if (_fakeShadowSystem != null) _fakeShadowSystem.Draw(_cam, _level, AmbientLightPower, _technique, null);
             if (_grassSystem != null) _grassSystem.Draw(gameTime);
             if (_foliageSystem != null) _foliageSystem.Draw(gameTime, _level);
 
