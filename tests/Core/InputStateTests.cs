@@ -3,7 +3,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 using Xunit;
 
-namespace MideRo.Tests.Game
+namespace MideRo.Tests.Core
 {
     public class InputStateTests
     {
