@@ -41,6 +41,7 @@ namespace MideRo.Graphics.ModelBase
             _customRotationMinus90 = MathHelper.ToRadians(-90f);
             _animationRanges = new Dictionary<int, Tuple<int, int>>
             {
+                { (int)AnimationKinds.NoAnimation, new Tuple<int, int>(0,0) },
                 { (int)AnimationKinds.IdleAnimation, new Tuple<int, int>(2,14) },
                 { (int)AnimationKinds.PistolIdle, new Tuple<int, int>(16,26) },
                 { (int)AnimationKinds.PistolReload, new Tuple<int, int>(28,40) },

@@ -26,6 +26,30 @@ namespace MideRo.Others.Milkshape
         Stand3 = 18,
         Whatever = 19,
         StandCombined = 20,
-        NoAnimation = 0
+        NoAnimation = 0,
+
+        // The same animations under the names that SkinnedModelData's frame ranges use, in the
+        // order of the values above: each range holds that value's frames, and the range that
+        // joins Stand and Stand2 (75..110) is StandCombined.
+        IdleAnimation = Walk,
+        PistolIdle = Run,
+        PistolReload = JumpUp,
+        Death = JumpForward,
+        PistolShoot = Kneel,
+        PistolRunning = Stand,
+        RunningNoWeapon = Stand2,
+        RunningNoWeaponBoostAnimation = StandCombined,
+        MachineGunRunning = Attack1,
+        MachineGunIdle = AttackJump,
+        MachineGunReload = AttackRound,
+        MachineGunShoot = Attack2,
+        ShotgunRunning = Attack3,
+        ShotgunIdle = Defend,
+        ShotgunReload = Die,
+        ShotgunShoot = Die2,
+        FlareRunning = SayYes,
+        FlareLightSelect = SayNo,
+        FlareShoot = Stand3,
+        AISpotPlayer = Whatever
     };
 }
