@@ -960,7 +960,7 @@ namespace MideRo
             // The repository must be filled before this call. The first matching entry wins if a
             // name appears under more than one level.
             var result = PersistedBetweenLevels.Instance.PhoneQualityMappingRepository
-                    .FirstOrDefault(t => t.Value.ListContainsPhoneDeviceName(phoneDeviceName));
+                    .FirstOrDefault(t => t.Value.Contains(phoneDeviceName));
 
             // FirstOrDefault returns a default pair when nothing matches, which is detected here
             // by comparing against it.

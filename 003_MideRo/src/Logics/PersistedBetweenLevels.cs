@@ -542,15 +542,15 @@ namespace MideRo.Logics
             {
                 string number = i.ToString();
                 if (i < 10) number = "0" + number;
-                if (kinds == Leaf.LeafKinds.Brown)
+                if (kinds == Graphics.Leaf.LeafKinds.Brown)
                 {
                     texturesList.Add(_content.Load<Texture2D>(string.Format("Billboards{0}Leaves{1}brown{2}frame_0", Path.DirectorySeparatorChar, Path.DirectorySeparatorChar, Path.DirectorySeparatorChar) + number));
                 }
-                else if (kinds == Leaf.LeafKinds.Green)
+                else if (kinds == Graphics.Leaf.LeafKinds.Green)
                 {
                     texturesList.Add(_content.Load<Texture2D>(string.Format("Billboards{0}Leaves{1}green{2}frame_0", Path.DirectorySeparatorChar, Path.DirectorySeparatorChar, Path.DirectorySeparatorChar) + number));
                 }
-                else if (kinds == Leaf.LeafKinds.Yellow)
+                else if (kinds == Graphics.Leaf.LeafKinds.Yellow)
                 {
                     texturesList.Add(_content.Load<Texture2D>(string.Format("Billboards{0}Leaves{1}yellow{2}frame_0", Path.DirectorySeparatorChar, Path.DirectorySeparatorChar, Path.DirectorySeparatorChar) + number));                 
                 }

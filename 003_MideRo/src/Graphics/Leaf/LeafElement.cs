@@ -139,7 +139,7 @@ namespace MideRo.Graphics.Leaf
         {
             var destPos = Position;
 
-            if (_destination.X.Distance(Position.X) > 0.01f)
+            if (MathHelper.Distance(_destination.X, Position.X) > 0.01f)
             {
                 destPos.X = _destination.X > Position.X ? (Position.X + amount) : Position.X - amount;
             }
@@ -150,7 +150,7 @@ namespace MideRo.Graphics.Leaf
 
             destPos.Y = destPos.Y - amount;
 
-            if (_destination.Z.Distance(Position.Z) > 0.01f)
+            if (MathHelper.Distance(_destination.Z, Position.Z) > 0.01f)
             {
                 destPos.Z = _destination.Z > Position.Z ? (Position.Z + amount) : Position.Z - amount;
             }
