@@ -4,6 +4,7 @@ using Android.OS;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
+using FennoLia.Phone;
 using MideRo.Phone;
 using MideRo.Phone.Android;
 using System;

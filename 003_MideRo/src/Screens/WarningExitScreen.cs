@@ -11,9 +11,6 @@ using Microsoft.Xna.Framework;
 using MideRo.Others;
 using MideRo.Screens.Manager;
 using Microsoft.Xna.Framework.Graphics;
-using PlatformerServicesLocal.Managers;
-using MideRo.DependencyInjection;
-using Xamarin.Forms.Internals;
 using MideRo.Localization;
 #endregion
 

@@ -1,0 +1,36 @@
+// Plays Android's part: creates the game's launcher activity and calls its lifecycle in Android's order. The phone's
+// touch screen is the mouse. Arguments: the screen's width and height in pixels (1280 720 when left out).
+using System.Linq;
+using System.Reflection;
+using Android.App;
+using Android.Views;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input.Touch;
+
+internal static class Program
+{
+    private static void Main(string[] args)
+    {
+        if (args.Length == 2)
+        {
+            Display.Width = int.Parse(args[0]);
+            Display.Height = int.Parse(args[1]);
+        }
+
+        var launcher = Assembly.Load("MideRo").GetTypes().Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+        var activity = (AndroidGameActivity)System.Activator.CreateInstance(launcher);
+
+        // OnCreate runs the game, and DesktopGL's Run() returns only when the window closes: the activity is
+        // started, resumed and given the focus from the game's first update, after OnCreate's own work. The touch
+        // panel exists once the game's window does.
+        activity.GameLoopStarted += (sender, e) =>
+        {
+            TouchPanel.EnableMouseTouchPoint = true;
+            activity.OnStart();
+            activity.OnResume();
+            activity.OnWindowFocusChanged(true);
+        };
+        activity.OnCreate(null);
+        activity.OnStop();
+    }
+}
