@@ -116,7 +116,7 @@ namespace MideRo
             SetContentView(_layout);
 
             g.AndroidActivity = this;
-            if (Settings.PhoneType == PhoneType.OUYA)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                 PhoneHelpersLibrary.Instance.KeepScreenAwakeOn(g.AndroidActivity);
             g.Run();
         }

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MideRo.Player;
 using MideRo.World;
-using MideRo.World.UI;
 using MideRo;
 using MideRo.Graphics;
 using MideRo.Others;
@@ -96,15 +95,15 @@ public class AudioManager
         }
 
         // For a level with none of these IDs, the previous level's ambient handler stays in place.
-        if (level.Metadata.LevelId == (int)LevelEnum.OldForest)
+        if (level.Metadata.LevelId == (int)LevelEnum.oldForest)
         {
             _audioLevel = new OldForestSounds(this, player);
         }
-        else if (level.Metadata.LevelId == (int)LevelEnum.MesosoicMarsh)
+        else if (level.Metadata.LevelId == (int)LevelEnum.MesosoicPark)
         {
             _audioLevel = new MesosoicSounds(this, player);
         }
-        else if (level.Metadata.LevelId == (int)LevelEnum.Pursuit)
+        else if (level.Metadata.LevelId == (int)LevelEnum.ThePursuit)
         {
             _audioLevel = new PursuitSounds(this, player);
         }
@@ -112,7 +111,7 @@ public class AudioManager
         {
             _audioLevel = new RockyPassageSounds(this, player);
         }
-        else if (level.Metadata.LevelId == (int)LevelEnum.GhostTown)
+        else if (level.Metadata.LevelId == (int)LevelEnum.town2)
         {
             _audioLevel = new GhostTownSounds(this, player);
         }
@@ -120,7 +119,7 @@ public class AudioManager
         {
             _audioLevel = new MagesDimensionSounds(this, player);
         }
-        else if (level.Metadata.LevelId == (int)LevelEnum.WarpRoom)
+        else if (level.Metadata.LevelId == (int)LevelEnum.warpRoom)
         {
             _audioLevel = new WarpRoomSounds(this, player);
         }
@@ -341,9 +340,9 @@ public class AudioManager
             foreach (int doodadId in doodadsToDraw)
             {
                 var doodad = level.Doodads[doodadId];
-                if (doodad.Sounds.Count > 0 && doodad.Sounds.ContainsKey((int)GeneralSoundCategory.Crushes))
+                if (doodad.Sounds.Count > 0 && doodad.Sounds.ContainsKey((int)GeneralSoundCategory.Crush))
                 {
-                    var sound = doodad.Sounds[(int)GeneralSoundCategory.Crushes];
+                    var sound = doodad.Sounds[(int)GeneralSoundCategory.Crush];
                     if (sound.PlayCrushSound)
                     {
                         Play3DSound(sound.SoundActionItem, doodad);
@@ -364,10 +363,10 @@ public class AudioManager
             {
                 var doodad = level.Doodads[doodadId];
                 if (doodad.Sounds.Count > 0 && 
-                    doodad.Sounds.ContainsKey((int)GeneralSoundCategory.Idles) &&
-                    !IsPlayed(doodad.Sounds[(int)GeneralSoundCategory.Idles].SoundActionItem, doodad))
+                    doodad.Sounds.ContainsKey((int)GeneralSoundCategory.Idle) &&
+                    !IsPlayed(doodad.Sounds[(int)GeneralSoundCategory.Idle].SoundActionItem, doodad))
                 {
-                    Play3DSound(doodad.Sounds[(int)GeneralSoundCategory.Idles].SoundActionItem, doodad);
+                    Play3DSound(doodad.Sounds[(int)GeneralSoundCategory.Idle].SoundActionItem, doodad);
                 }
             }
         }

@@ -18,7 +18,7 @@ public class MusicElement
     public SoundEffect Sound { get; set; }
     public void Load(ContentManager content)
     {
-        if (MusicKind == MusicKind.MenuMusic)
+        if (MusicKind == MusicKind.LevelMusic)
         {
             Music = content.Load<Song>("Audio" + Path.DirectorySeparatorChar + "Music" + Path.DirectorySeparatorChar + Name);
         }

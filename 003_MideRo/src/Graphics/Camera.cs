@@ -8,9 +8,6 @@ using MideRo.Logics.Boss;
 using MideRo.Logics;
 using MideRo.Others;
 using MideRo.Player;
-using MideRo.Sounds;
-using MideRo.Textures;
-using MideRo.Weapon.Bullets;
 using MideRo.World;
 namespace MideRo.Graphics
 {

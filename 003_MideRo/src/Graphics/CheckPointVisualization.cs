@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using MideRo.Graphics.ModelBase;
 using MideRo.Others;
 using MideRo.Screens.Manager;
-using MideRo.Textures;
+using MideRo.Logics;
 using MideRo.World;
 
 namespace MideRo.Graphics
@@ -83,7 +83,7 @@ namespace MideRo.Graphics
                     FogColorParameterList[effectIndex].SetValue(lev.FogColor.Value);
                     FogNearParameterList[effectIndex].SetValue(lev.FogNear);
                     FogFarParameterList[effectIndex].SetValue(lev.FogFar);
-                    if (Settings.PhoneType == PhoneTypeEnum.Simple)
+                    if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                         TransparencyParameterList[effectIndex].SetValue(1f);
 
                     var currentTexture = textureIndex++;

@@ -212,11 +212,11 @@ namespace MideRo.Graphics
         /// <summary>
         /// When the visible-tile list is null, nothing is drawn for levels from the game; other
         /// levels fall back to tiles within 30 units, loading normal maps on demand.
-        /// WindowsPhone8_0 switches the floor sampler flag on around the pass.
+        /// Android switches the floor sampler flag on around the pass.
         /// </summary>
         public static void DrawFloor(GameTime gameTime, World.Level lev, Camera cam, float ambientPower, Technique technique, Player.Player player)
         {
-            if ((int)Settings.PhoneType == (int)PhoneType.WindowsPhone8_0)
+            if ((int)Settings.PhoneType == (int)PhoneType.Android)
             {
                 Effect.Parameters["isFloorSamplerRequired"].SetValue(true);//mono
             }
@@ -277,7 +277,7 @@ namespace MideRo.Graphics
                 }
             }
 
-            if ((int)Settings.PhoneType == (int)PhoneType.WindowsPhone8_0)
+            if ((int)Settings.PhoneType == (int)PhoneType.Android)
             {
                 Effect.Parameters["isFloorSamplerRequired"].SetValue(false);//mono
             }
@@ -1175,10 +1175,10 @@ namespace MideRo.Graphics
                 {
                     var tile = level.Tiles[levTileInd];
 
-                    // On WindowsPhone8_0 with water enabled, underwater tiles are drawn as well.
+                    // On Android with water enabled, underwater tiles are drawn as well.
                     // Everywhere else, underwater tiles are skipped while the camera sits more
                     // than 0.5 above the water height.
-                    if ((int)Settings.PhoneType == (int)PhoneType.WindowsPhone8_0 && Settings.WaterQuality > 0 || CheckIfTileIsUnderWater(tile, level, cam, player) == false)
+                    if ((int)Settings.PhoneType == (int)PhoneType.Android && Settings.WaterQuality > 0 || CheckIfTileIsUnderWater(tile, level, cam, player) == false)
                     {
 
                         if (tile.IsBboxDefined)

@@ -1,6 +1,6 @@
 using MideRo.Others;
 using MideRo.Logics;
-using MideRo.TileMapping.Gameplay;
+using FennoLia.Phone;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -91,8 +91,8 @@ namespace MideRo.Graphics
             _lightDirParameter = _effect.Parameters["xLightDirection"];
             _clippingPlane0Parameter = _effect.Parameters["ClipPlane0"];
             _clippingParameter = _effect.Parameters["Clipping"];
-            // Legacy phones use a shader whose texture parameter has another name.
-            if (Settings.PhoneType == PhoneType.Legacy)
+            // Android phones use a shader whose texture parameter has another name.
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 _textureParameter = _effect.Parameters["floorTexture"];
             }
@@ -241,7 +241,7 @@ namespace MideRo.Graphics
                 }
 
                 _vecEye.SetValue(cam.CameraPositionVector4);
-                if (Settings.PhoneType == PhoneType.Legacy)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     _transparencyParameter.SetValue(1f);
                 }

@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FennoLia.Phone;
 
 namespace MideRo.Graphics
 {
@@ -103,7 +104,7 @@ namespace MideRo.Graphics
             _lightDirParameter = _effect.Parameters["xLightDirection"];
             _clippingPlane0Parameter = _effect.Parameters["ClipPlane0"];
             _clippingParameter = _effect.Parameters["Clipping"];
-            if (Settings.PhoneType == PhoneType.Legacy)
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 _textureParameter = _effect.Parameters["floorTexture"];
             }
@@ -158,7 +159,7 @@ namespace MideRo.Graphics
                 }
 
                 _vecEye.SetValue(cam.CameraPositionVector4);
-                if (Settings.PhoneType == PhoneType.Legacy)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     _transparencyParameter.SetValue(1f);
                 }

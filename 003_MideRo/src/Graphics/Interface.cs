@@ -15,6 +15,7 @@ using MideRo.Player;
 using MideRo.Phone;
 using MideRo.Logics;
 using System.IO;
+using FennoLia.Phone;
 
 namespace MideRo.Graphics
 {

@@ -284,9 +284,9 @@ namespace MideRo.Graphics
 		{
 			switch (item.ItemKind)
 			{
-				// Only ItemKind.Item gives life particles. Every other kind gives diamond
+				// Only ItemKind.life gives life particles. Every other kind gives diamond
 				// particles.
-				case ItemKind.Item:
+				case ItemKind.life:
 					return ParticlesKind.LifeParticles;
 				default:
 					return ParticlesKind.DiamondParticles;

@@ -157,7 +157,7 @@ namespace MideRo.Graphics
 
 			var deltaTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
-			if (playerFacing == PlayerFacing.Side || playerFacing == PlayerFacing.Back)
+			if (playerFacing == PlayerFacing.Ahead || playerFacing == PlayerFacing.Back)
 				_rotationRadius = 0.5f;
 			else
 				_rotationRadius = 0.75f;

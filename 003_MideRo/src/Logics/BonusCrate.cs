@@ -6,6 +6,7 @@ using MideRo.Graphics.ModelBase;
 using MideRo.Graphics;
 using Microsoft.Xna.Framework.Graphics;
 using MideRo.World;
+using FennoLia.Phone;
 
 namespace MideRo.Logics
 {
@@ -142,7 +143,7 @@ namespace MideRo.Logics
                         FogFarParameterList[indexMesh].SetValue(lev.FogFar);
                     }
 
-                    if (Settings.PhoneType == PhoneType.OpenGL)
+                    if (Settings.PhoneType == PhoneType.Android)
                         TransparencyParameterList[indexMesh].SetValue(1f);
 
                     // The texture index advances even when textures are skipped, so Textures stays

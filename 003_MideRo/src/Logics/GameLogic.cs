@@ -371,9 +371,9 @@ namespace MideRo.Logics
 
                             if (_player.TileStandingOn != null)
                             {
-                                // Caching is limited to Game and Autorun levels. Other kinds
+                                // Caching is limited to Regular and Autorun levels. Other kinds
                                 // always run the full query.
-                                if (_level.Metadata.LevelKind == LevelKind.Game || _level.Metadata.LevelKind == LevelKind.Autorun)
+                                if (_level.Metadata.LevelKind == LevelKind.Regular || _level.Metadata.LevelKind == LevelKind.Autorun)
                                 {
                                     _player.TileStandingOn.CachedDoodadsEditorIds = SetCachedDoodads(doodIndexes);
                                 }
@@ -644,7 +644,7 @@ namespace MideRo.Logics
             // rebuilt so ordered scans like BounceItems stay valid.
             if (PersistedBetweenLevels.ItemWasSpawned)
             {
-                if (_level.IsWaterDefined && Settings.PhoneType != PhoneType.WindowsPhone_LowTier)
+                if (_level.IsWaterDefined && Settings.PhoneType != PhoneType.Android)
                 {
                     _level.Water.PrepareItemsCratesForWater(_level);
                 }
@@ -663,9 +663,9 @@ namespace MideRo.Logics
                 subTimer.Reset();
             }
 
-            // Lights update on low-tier phones only when phone lights are enabled, and always on
+            // Lights update on Android only when phone lights are enabled, and always on
             // Windows. Other phone types skip them here.
-            if (Settings.PhoneType == PhoneType.WindowsPhone_LowTier)
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 if (Settings.ArePhoneLightsEnabled)
                 {
@@ -923,7 +923,7 @@ namespace MideRo.Logics
 
                                 if (_player.TileStandingOn != null)
                                 {
-                                    if (_level.Metadata.LevelKind == LevelKind.Game || _level.Metadata.LevelKind == LevelKind.Autorun)
+                                    if (_level.Metadata.LevelKind == LevelKind.Regular || _level.Metadata.LevelKind == LevelKind.Autorun)
                                     {
                                         _player.TileStandingOn.CachedDoodadsEditorIds = SetCachedDoodads(doodIndexes);
                                     }
@@ -1002,9 +1002,9 @@ namespace MideRo.Logics
                     }
 
                     // Particle updates move to a worker task only on devices with more than three
-                    // logical processors that are not low tier. The task is awaited before this
+                    // logical processors that are not Android. The task is awaited before this
                     // method returns.
-                    if (Settings.LogicalProcessorsNumber > 3 && Settings.PhoneType != PhoneType.WindowsPhone_LowTier)
+                    if (Settings.LogicalProcessorsNumber > 3 && Settings.PhoneType != PhoneType.Android)
                     {
                         if (prepareDoodadsParticlesVisibleToDrawTask == null || prepareDoodadsParticlesVisibleToDrawTask.IsCompleted)
                         {
@@ -1042,7 +1042,7 @@ namespace MideRo.Logics
 
                 if (PersistedBetweenLevels.ItemWasSpawned)
                 {
-                    if (_level.IsWaterDefined && Settings.PhoneType != PhoneType.WindowsPhone_LowTier)
+                    if (_level.IsWaterDefined && Settings.PhoneType != PhoneType.Android)
                     {
                         _level.Water.PrepareItemsCratesForWater(_level);
                     }
@@ -1061,7 +1061,7 @@ namespace MideRo.Logics
                     subTimer.Reset();
                 }
 
-                if (Settings.PhoneType == PhoneType.WindowsPhone_LowTier)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     if (Settings.ArePhoneLightsEnabled)
                     {
@@ -1295,14 +1295,14 @@ namespace MideRo.Logics
         }
 
         /// <summary>
-        /// On low-tier phones, ModelBillBoardSystem gets a full Update and every other system only
+        /// On Android, ModelBillBoardSystem gets a full Update and every other system only
         /// refreshes its buffers. Their vertices come from UpdateParticlesVerticesFromDictionary
         /// instead. Every other phone type runs a full Update on each system. In UpdateGameLogic
         /// this may run on a worker Task when more than three logical processors are present.
         /// </summary>
         private void UpdateParticlesFromDictionary(GameTime gameTime, ref GameLogicStatistics stats)
         {
-            if (Settings.PhoneType == PhoneType.WindowsPhone_LowTier)
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 foreach (IParticles2D system in _particleSystems)
                 {
@@ -1341,7 +1341,7 @@ namespace MideRo.Logics
                 {
                     switch (PersistedBetweenLevels.Instance.ModelsCameraTransparentRepository[doodad.ModelName])
                     {
-                        case OcclusionKind.PlayerAndCamera:
+                        case ModelTransparencyKind.Standard:
                             {
                                 if (doodad.BoundingSphere.Intersects(_player.BoundingBox))
                                 {
@@ -2087,7 +2087,7 @@ namespace MideRo.Logics
                     {
                         if (crate.CrateKind == CrateKind.TntBoom)
                         {
-                            if (Settings.PhoneType == PhoneType.WindowsPhone_LowTier)
+                            if (Settings.PhoneType == PhoneType.Android)
                             {
                                 PhoneAchievements.Instance.UnlockAchievement("ACHIEVEMENT_ID_TNT_CRATE");
                             }
@@ -2193,7 +2193,7 @@ namespace MideRo.Logics
                                 _audioManager.Play3DSound(SoundActionItem.BCommonEnemyDeath, new FakeAudioEmitter(enemy.Position));
                             }
 
-                            if (Settings.PhoneType == PhoneType.WindowsPhone_LowTier)
+                            if (Settings.PhoneType == PhoneType.Android)
                             {
                                 ProcessIncrementalKillsAchievements(enemy);
                             }

@@ -11,6 +11,7 @@ namespace MideRo.Logics
 
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
+    using FennoLia.Phone;
 
     /// <summary>
     /// Collectible pickup that is drawn in game and in the level editor, and saved through its
@@ -160,7 +161,7 @@ namespace MideRo.Logics
                         LightDirectionParameterList[itemCounter].SetValue(lev.SunLight.Direction);
                     }
 
-                    if (Settings.PhoneType == PhoneType.Low)
+                    if (Settings.PhoneType == PhoneType.Android)
                     {
                         TransparencyParameterList[itemCounter].SetValue(1f);
                     }

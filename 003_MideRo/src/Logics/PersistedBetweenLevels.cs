@@ -4,14 +4,11 @@ using MideRo.Graphics._2d.ModelBillBoards;
 using MideRo.Graphics.DustPositioned;
 using MideRo.Graphics.FoliagePositioned;
 using MideRo.Graphics.ModelBase;
-using MideRo.Graphics.ModelHelpers;
+using FennoLia.Phone;
 using MideRo.Logics.Enemies;
 using MideRo.Localization;
 using MideRo.Others;
-using MideRo.Physics;
 using MideRo.Screens.Manager;
-using MideRo.Screens.Menus.Ads;
-using MideRo.Sounds;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -21,8 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Linq.Expressions;
-using MideRo.Logics.Enemies.ThirdTypeOfEnemy;
-using MideRo.Others.ParticlesEmitters;
 
 namespace MideRo.Logics
 {
@@ -100,10 +95,10 @@ namespace MideRo.Logics
             #endregion
             #region positions of icons
 
-            // Itouch positions use device resolution, other phones the scaled resolution. For
+            // Android positions use device resolution, other phones the scaled resolution. For
             // resolution kinds other than 480p and 720p the positions are not set here and keep
             // their previous or default values.
-            if (Settings.PhoneType == PhoneType.Itouch)
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 // With a device width of 1920 and height of 1080, the sign-in button sits at
                 // (1620, 955) and the speaker at (1795, 955).
@@ -138,7 +133,7 @@ namespace MideRo.Logics
 
 
         /// <summary>
-        /// Clears per-level static flags before the next level; on Itouch it also drops the model
+        /// Clears per-level static flags before the next level; on Android it also drops the model
         /// cache, so models from the finished level are not returned again.
         /// </summary>
         public void Reset()
@@ -152,7 +147,7 @@ namespace MideRo.Logics
             TreeWindRandomized = false;
             ItemsRandomized = false;            
             ItemsIndexes = null;
-            if(Settings.PhoneType == PhoneType.Itouch)
+            if(Settings.PhoneType == PhoneType.Android)
             {
                 _loadedModels.Clear();
             }
@@ -586,7 +581,7 @@ namespace MideRo.Logics
         }
 
         /// <summary>
-        /// Loads one model per OtherModels value, keyed by the enum's integer value. On Itouch the
+        /// Loads one model per OtherModels value, keyed by the enum's integer value. On Android the
         /// name is lowercased for both the path and ModelName; fire and bird are read from Doodads,
         /// everything else from Specials.
         /// </summary>
@@ -597,7 +592,7 @@ namespace MideRo.Logics
             {
                 var bm = new BasicModel();
                 string modelName = om.ToString();
-                if (Settings.PhoneType == PhoneType.Itouch)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     modelName = modelName.ToLower();
                 }
@@ -618,16 +613,16 @@ namespace MideRo.Logics
         Dictionary<string, ModelTextures> _loadedModels = new Dictionary<string, ModelTextures>();
         /// <summary>
         /// Loads a model with one TextureSet per effect of each mesh, in mesh then effect order,
-        /// and replaces every mesh part effect with a clone of the shared effect. On Itouch the
+        /// and replaces every mesh part effect with a clone of the shared effect. On Android the
         /// result is cached by asset name, so a second call for the same name returns the same
         /// Model and the same textures list instance; callers that modify the list or its
         /// TextureSets change the cached copy too.
         /// </summary>
         public Model LoadModel(string assetName, out List<TextureSet> textures)
         {
-            // The cache is checked only on Itouch, and Reset clears it only on Itouch, so on other
-            // phone types every call loads the asset again through the content manager.
-            if (Settings.PhoneType == PhoneType.Itouch)
+            // The cache is checked only on Android, and Reset clears it only on Android, so on
+            // other phone types every call loads the asset again through the content manager.
+            if (Settings.PhoneType == PhoneType.Android)
             {
                 if (_loadedModels.ContainsKey(assetName))
                 {
@@ -713,7 +708,7 @@ namespace MideRo.Logics
                     meshPart.Effect = _effect.Clone();
                 }
             }
-            if (Settings.PhoneType == PhoneType.Itouch)
+            if (Settings.PhoneType == PhoneType.Android)
             {                
                 // Add throws on a duplicate key, but the early return above prevents reaching here
                 // for an asset already cached.

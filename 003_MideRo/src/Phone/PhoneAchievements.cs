@@ -1,7 +1,6 @@
 using System;
 using MideRo.FileManager;
 using MideRo.Logics;
-using MideRo.Notifications;
 using MideRo.Phone.Abstract;
 using MideRo.Phone.Android;
 

@@ -94,7 +94,7 @@ namespace MideRo.Phone
             _presentationParameters = pp;
 
             // Ratios from base coordinates to device pixels, used to place the touch marker on
-            // non-standard phones.
+            // other phone types.
             horScaling = Settings.xDeviceRes / _baseScreenSize.X;
             verScaling = Settings.yDeviceRes / _baseScreenSize.Y;
 
@@ -112,7 +112,7 @@ namespace MideRo.Phone
             _touchTexScaling = new Point(104, 104);
 
             _color = Color.Multiply(Color.White, Opacity);
-            if (Settings.PhoneType == PhoneTypes.Standard)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
             {
                 // Scales the 480p anchor to the device: on 1600x960, (115,335) becomes (230,670),
                 // minus half the 104-pixel marker gives (178,618).
@@ -124,7 +124,7 @@ namespace MideRo.Phone
             }
             else
             {
-                // Fixed anchor for other resolutions; unlike the standard branch it is not scaled
+                // Fixed anchor for other resolutions; unlike the Android branch it is not scaled
                 // by the device size.
                 _defaultPositionRectangle = new Rectangle(new Point(190 - _touchTexScaling.X / 2, 534 - _touchTexScaling.Y / 2), _touchTexScaling);
             }
@@ -259,9 +259,9 @@ namespace MideRo.Phone
                         if (wasMoveTouched)
                         {
                             _lastTimeJoyTouched = true;
-                            if (Settings.PhoneType == PhoneTypes.Standard)
+                            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                             {
-                                // Standard phones place the marker at the raw device touch point;
+                                // Android phones place the marker at the raw device touch point;
                                 // others convert the layout position back with horScaling and
                                 // verScaling.
                                 _touchTexRectagle = new Rectangle(new Point((int)(tl.Position.X - _touchTexScaling.X / 2), (int)(tl.Position.Y - _touchTexScaling.Y / 2)), _touchTexScaling);

@@ -25,7 +25,7 @@ using MideRo.Others;
 using MideRo.Others.Milkshape;
 using MideRo.Screens.Credits;
 using MideRo.Logics.Simplified;
-using MideRo.World.Sky;
+using FennoLia.Phone;
 
 namespace MideRo.Player
 {
@@ -2630,7 +2630,7 @@ namespace MideRo.Player
                 // otherwise nothing happens.
                 if (nextLevelId != -1)
                 {
-                    if (_level.Metadata.LevelId == (int)LevelEnum.warproom)
+                    if (_level.Metadata.LevelId == (int)LevelEnum.warpRoom)
                     {
                         nextLevelId = AdjustLevelIdForWarpRoom();
                     }
@@ -3622,7 +3622,7 @@ namespace MideRo.Player
             #region Manual Tweaks
             // Hand-set X (and sometimes Z) ranges override the texture for the listed levels. They
             // apply before the texture name tests.
-            if (this._level.Metadata.LevelId == (int)LevelEnum.level1)
+            if (this._level.Metadata.LevelId == (int)LevelEnum.ThePursuit)
             {
                 if ((this.Position.X >= 88 && this.Position.X <= 101) || (this.Position.X >= 122 && this.Position.X <= 140))
                 {
@@ -3633,14 +3633,14 @@ namespace MideRo.Player
                     return WalkingOn.Concrete;
                 }
             }
-            else if (this._level.Metadata.LevelId == (int)LevelEnum.level2)
+            else if (this._level.Metadata.LevelId == (int)LevelEnum.town2)
             {
                 if ((this.Position.X >= 159 && this.Position.X <= 170) || (this.Position.X >= 185 && this.Position.X <= 188))
                 {
                     return WalkingOn.Wood;
                 }
             }
-            else if (this._level.Metadata.LevelId == (int)LevelEnum.level6)
+            else if (this._level.Metadata.LevelId == (int)LevelEnum.oldForest)
             {
                 if ((this.Position.X >= 137 && this.Position.X <= 150) || (this.Position.X >= 186 && this.Position.X <= 198) || (this.Position.X >= 249 && this.Position.X <= 264))
                 {
@@ -3655,7 +3655,7 @@ namespace MideRo.Player
                     return WalkingOn.Grass;
                 }
             }
-            else if (this._level.Metadata.LevelId == (int)LevelEnum.level3)
+            else if (this._level.Metadata.LevelId == (int)LevelEnum.MagesDimension)
             {
                 if ((this.Position.X >= 29 && this.Position.X <= 39) || (this.Position.X >= 49 && this.Position.X <= 61) || (this.Position.X >= 124 && this.Position.X <= 135 && this.Position.Z <= -19))
                 {
@@ -3667,7 +3667,7 @@ namespace MideRo.Player
                     return WalkingOn.Concrete;
                 }
             }
-            else if (this._level.Metadata.LevelId == (int)LevelEnum.level4)
+            else if (this._level.Metadata.LevelId == (int)LevelEnum.MesosoicPark)
             {
                 if ((this.Position.X >= 33 && this.Position.X <= 36) || (this.Position.X >= 88 && this.Position.X <= 96 && this.Position.Z <= -14 && this.Position.Z >= -17)
                   || (this.Position.X >= 100 && this.Position.X <= 101 && this.Position.Z <= -13 && this.Position.Z >= -15)

@@ -1,6 +1,3 @@
-using MideRo.Common;
-using MideRo.Models;
-using MideRo.Profile;
 using MideRo.Screens;
 using MideRo.Screens.Manager;
 using MideRo.World;

@@ -6,6 +6,7 @@ using Microsoft.Xna.Framework;
 using System.Threading.Tasks;
 using MideRo.Graphics;
 using MideRo.Screens.Manager;
+using FennoLia.Phone;
 
 namespace MideRo.Screens
 {
@@ -65,10 +66,10 @@ namespace MideRo.Screens
 
 				PersistedBetweenLevels.Instance.ModelsWithLevelOfDetail = LibraryOthers.FillLevelOfDetailEnabledModelsRepository();
 
-				if (Settings.IsBillBoardingEnabled > RealGraphicalQualitySettings.LowQuality)
+				if (Settings.IsBillBoardingEnabled > 0)
 					PersistedBetweenLevels.Instance.ModelsWithBillBoards = LibraryOthers.FillBillBoardEnabledModelsRepository();
 
-				if (Settings.ShadowsQuality > ShadowQuality.None)
+				if (Settings.ShadowsQuality > 0)
 					PersistedBetweenLevels.Instance.ModelsDisabledShadowsRepository = LibraryOthers.FillModelsDisabledShadowsRepository();
 
 				PersistedBetweenLevels.Instance.ModelsDisabledReflectionsRepository = LibraryOthers.FillModelsDisabledReflectionsRepository();
@@ -269,7 +270,7 @@ namespace MideRo.Screens
 				// the main scene.
 				GraphicsDevice.Clear(Color.CornflowerBlue);
 
-				if (Settings.ShadowsQuality > ShadowQuality.None)
+				if (Settings.ShadowsQuality > 0)
 				{
 					DrawShadows(gameTime, rs);
 
@@ -281,11 +282,11 @@ namespace MideRo.Screens
 					// the shadow map.
 					_level.RenderShadowMap = false;
 				}
-				else if (Settings.BumpMappingEnabled && Settings.ShadowsQuality == ShadowQuality.None)
+				else if (Settings.BumpMappingEnabled && Settings.ShadowsQuality == 0)
 				{
 					// The scene goes to a separate target only when bloom is above low quality,
 					// since the post-process reads that texture.
-					if (Settings.BloomLevel > RealGraphicalQualitySettings.LowQuality)
+					if (Settings.BloomLevel > 0)
 					{
 						GraphicsDevice.SetRenderTarget(_nonBloomSceneTexture);
 						GraphicsDevice.Clear(Color.CornflowerBlue);
@@ -295,10 +296,10 @@ namespace MideRo.Screens
 
 					DrawCommons(gameTime);
 				}
-				else if (!Settings.BumpMappingEnabled && Settings.ShadowsQuality == ShadowQuality.None)
+				else if (!Settings.BumpMappingEnabled && Settings.ShadowsQuality == 0)
 				{
 					// Color target needed here for post-processing or phones
-					if (Settings.BloomLevel > RealGraphicalQualitySettings.LowQuality || Settings.PhoneType == PhoneType.Android)
+					if (Settings.BloomLevel > 0 || Settings.PhoneType == PhoneType.Android)
 					{
 						GraphicsDevice.SetRenderTarget(_nonBloomSceneTexture);
 						GraphicsDevice.Clear(Color.CornflowerBlue);

@@ -1,5 +1,4 @@
 using System.Linq;
-using MideRo.Enums;
 using MideRo.Localization;
 using MideRo.Logics;
 using MideRo.Others;
@@ -33,7 +32,7 @@ namespace MideRo.Screens
         private readonly float _scale;
 
         /// <summary>
-        /// Edges of the touch panels when the resolution is r1080p or rOwn. The constructor sets
+        /// Edges of the touch panels when the resolution is r1080p or Other. The constructor sets
         /// all four to 0, so those panels only respond to touches on or beyond that edge with Y at
         /// least 0 and below 0.
         /// </summary>
@@ -69,9 +68,9 @@ namespace MideRo.Screens
             MenuTitle = currentLevelInfo.Item2.LevelNameFull;
             _screenTexture = currentLevelInfo.Item2.ScreenTexture;
 
-            // True on non-phones and on tablets with physical keys. Only then is the Back entry
+            // True on non-phones and on Android with physical keys. Only then is the Back entry
             // left out, and _back stays null.
-            var games = !Settings.IsPhone || Settings.PhoneType == PHONE_TYPE.TABLET && Settings.PhoneHasPhysicalKeys;
+            var games = !Settings.IsPhone || Settings.PhoneType == FennoLia.Phone.PhoneType.Android && Settings.PhoneHasPhysicalKeys;
             
             if (!games)
             {
@@ -103,7 +102,7 @@ namespace MideRo.Screens
             else
             {
                 //tablets
-                if (Settings.PhoneType == PHONE_TYPE.TABLET)
+                if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                 {
                     if (Settings.ResolutionKind == ResolutionKinds.r480p)
                     {
@@ -177,9 +176,9 @@ namespace MideRo.Screens
             }
             else
             {
-                // rOwn and any other kind place the preview at a fifth of the screen and scale it
-                // from 1920 wide, e.g. 1280 wide gives 0.667. For the fixed kinds _scale stays 0,
-                // but Draw only uses it for rOwn.
+                // Other places the preview at a fifth of the screen and scales it from 1920
+                // wide, e.g. 1280 wide gives 0.667. For the fixed kinds _scale stays 0,
+                // but Draw only uses it for Other.
                 _screenTexPosition = new Vector2(Settings.xRes / 5.0f, Settings.yRes / 5.0f);
 
                 _scale = Settings.xRes / 1920.0f;
@@ -204,9 +203,9 @@ namespace MideRo.Screens
 
             _screenManager.SpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null);
 
-            // rOwn uses the scale computed in the constructor. The fixed kinds stretch into a set
+            // Other uses the scale computed in the constructor. The fixed kinds stretch into a set
             // rectangle instead, 424x252 by default and 748x436 for r720p.
-            if(Settings.ResolutionKind == ResolutionKinds.rOwn)
+            if(Settings.ResolutionKind == ResolutionKinds.Other)
             {
                 _screenManager.SpriteBatch.Draw(_screenTexture, _screenTexPosition, null, Color.White * 0.9f, 0, Vector2.Zero, _scale, SpriteEffects.None, 0);
                 _screenManager.SpriteBatch.Draw(_screenManager.ChooseLevelBoundariesTexture, _screenTexPosition, null, Color.White * 0.9f, 0, Vector2.Zero, _scale, SpriteEffects.None, 0);
@@ -400,7 +399,7 @@ namespace MideRo.Screens
         }
 
         /// <summary>
-        /// Touch positions are compared against fixed-layout coordinates, so on tablets they are
+        /// Touch positions are compared against fixed-layout coordinates, so on Android they are
         /// first mapped from the real resolution to the fixed one.
         /// </summary>
         private bool IsRightPanelTouched(TouchCollection touchState)
@@ -410,7 +409,7 @@ namespace MideRo.Screens
                 if (touch.State == TouchLocationState.Pressed || touch.State == TouchLocationState.Moved)
                 {
                     var loc = touch.Position;
-                    if (Settings.PhoneType == PHONE_TYPE.TABLET) loc = loc.TransformRealResolutionToFixed();
+                    if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android) loc = loc.TransformRealResolutionToFixed();
 
                     if (Settings.ResolutionKind == ResolutionKinds.r480p)
                     {
@@ -428,7 +427,7 @@ namespace MideRo.Screens
                             return true;
                         }
                     }
-                    if (Settings.ResolutionKind == ResolutionKinds.r1080p || Settings.ResolutionKind == ResolutionKinds.rOwn)
+                    if (Settings.ResolutionKind == ResolutionKinds.r1080p || Settings.ResolutionKind == ResolutionKinds.Other)
                     {
                         if (loc.X >= _maxX1080p && loc.Y >= _minY1080p && loc.Y < _maxY1080p)
                         {
@@ -447,7 +446,7 @@ namespace MideRo.Screens
                 if (touch.State == TouchLocationState.Pressed || touch.State == TouchLocationState.Moved)
                 {
                     var loc = touch.Position;
-                    if (Settings.PhoneType == PHONE_TYPE.TABLET) loc = loc.TransformRealResolutionToFixed();
+                    if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android) loc = loc.TransformRealResolutionToFixed();
 
                     if (Settings.ResolutionKind == ResolutionKinds.r480p)
                     {
@@ -463,7 +462,7 @@ namespace MideRo.Screens
                             return true;
                         }
                     }
-                    if (Settings.ResolutionKind == ResolutionKinds.r1080p || Settings.ResolutionKind == ResolutionKinds.rOwn)
+                    if (Settings.ResolutionKind == ResolutionKinds.r1080p || Settings.ResolutionKind == ResolutionKinds.Other)
                     {
                         if (loc.X <= _minX1080p && loc.Y >= _minY1080p && loc.Y < _maxY1080p)
                         {

@@ -17,7 +17,6 @@ using MideRo.Graphics._2d.BossHealing;
 using MideRo.Graphics._2d.BossTeleport;
 using MideRo.Graphics._2d.CheckPointText;
 using MideRo.Graphics.Abstract;
-using MideRo.Graphics.ColDetectBoundingBox;
 using MideRo.Graphics.EndLevelParticles;
 using MideRo.Graphics.EnemyLifeBar;
 using MideRo.Graphics.ModelBase;
@@ -25,8 +24,6 @@ using MideRo.Graphics.PostProcessing;
 using MideRo.Graphics.Reflections;
 using MideRo.Graphics.ShieldParticles;
 using MideRo.Graphics.SmokeFireParticles;
-using MideRo.Graphics.SmokeParticles;
-using MideRo.Graphics.UI;
 using MideRo.Logics;
 using MideRo.Logics.Boss;
 using MideRo.Logics.CutScene;
@@ -40,11 +37,8 @@ using System.Xml.Linq;
 using FennoLia;
 using FennoLia.Phone;
 using MideRo.Others;
-using MideRo.Others.XLib;
 using MideRo.Others.Milkshape;
 using MideRo.Graphics.DustPositioned;
-using MideRo.Others.CollisionLib;
-using MideRo.Screens.NonGamePlay;
 
 namespace MideRo.Screens {
     public class GameplayScreen : RenderingGameScreen {
@@ -118,7 +112,7 @@ namespace MideRo.Screens {
                     folder = DataFolders.DataLevelCutScenes;
                 }
                 // On this phone type cut scene files are addressed by their full relative path.
-                if (Settings.PhoneType == PhoneType.WindowsPhone && _levelKind == LevelKind.CutScene) {
+                if (Settings.PhoneType == PhoneType.Android && _levelKind == LevelKind.CutScene) {
                     _levelPath = "Data" + Path.DirectorySeparatorChar + "Levels" + Path.DirectorySeparatorChar + "CutScenes" + 
                         Path.DirectorySeparatorChar + _levelPath;
                 }
@@ -130,7 +124,7 @@ namespace MideRo.Screens {
             
             _cam.Level = _level;
 
-            if (_level.Metadata.LevelId == (int)LevelEnum.BossLevelNumber) {
+            if (_level.Metadata.LevelId == (int)LevelEnum.boss2) {
                 _interfaceInstance.LoadBossUI(Content);
             }
             if (_level.Metadata.LevelKind == LevelKind.Autorun) {
@@ -158,7 +152,7 @@ namespace MideRo.Screens {
                 _particleSystems.Add(_shieldParticlesSystem);
             }
 
-            if (_level.Metadata.LevelId == (int)LevelEnum.BossLevelNumber) {
+            if (_level.Metadata.LevelId == (int)LevelEnum.boss2) {
                 _bossHealingSystem = new BossHealingSystem(_cam, _bbEffect, GraphicsDevice, Content.Load<Texture2D>("Billboards" + Path.DirectorySeparatorChar + "healing"), _level);
                 _particleSystems.Add(_bossHealingSystem);
 
@@ -195,7 +189,7 @@ namespace MideRo.Screens {
             base.LoadContent();
 
             if (_level.LevelKind == LevelKind.CutScene) {
-                if (Settings.PhoneType == PhoneType.WindowsPhone) {
+                if (Settings.PhoneType == PhoneType.Android) {
                     PhoneHelpersLibrary.Instance.KeepScreenAwakeOn(ScreenManager.GameStateManagementGame.AndroidActivity);
                 }
 
@@ -209,7 +203,7 @@ namespace MideRo.Screens {
             }
             else {
                 CutSceneController.Instance.Cleanup(true);
-                if (Settings.PhoneType == PhoneType.WindowsPhone) {
+                if (Settings.PhoneType == PhoneType.Android) {
                     PhoneHelpersLibrary.Instance.KeepScreenAwakeOff(ScreenManager.GameStateManagementGame.AndroidActivity);
                 }
             }
@@ -245,7 +239,7 @@ namespace MideRo.Screens {
             _level.FireExplosionPhone.Add(fireDod);
             _level.FireExplosionPhone.Add(fireDod);
 
-            if (_level.Metadata.LevelId == (int)LevelEnum.WarpRoom) {
+            if (_level.Metadata.LevelId == (int)LevelEnum.warpRoom) {
                 WarpRoomController.Instance.Init(_level, _cam, ScreenManager);            
             }
 
@@ -301,7 +295,7 @@ namespace MideRo.Screens {
                     if (CutSceneController.Instance.IsFatherDwarfActive &&
                         CutSceneController.Instance.IsFatherDwarfVisible) {
                         fatherDwarfUpdate = Task.Factory.StartNew(() => {
-                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind);
+                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind, false, false);
                         }, TaskCreationOptions.PreferFairness);
                     }
 
@@ -323,7 +317,7 @@ namespace MideRo.Screens {
                     CutSceneController.Instance.Update(gameTime, elapsed);
                 }
 
-                if (_level.Metadata.LevelId == (int)LevelEnum.WarpRoom && WarpRoomController.Instance != null) {
+                if (_level.Metadata.LevelId == (int)LevelEnum.warpRoom && WarpRoomController.Instance != null) {
                     WarpRoomController.Instance.Update(gameTime, elapsed, _player);
                 }
 
@@ -382,12 +376,12 @@ namespace MideRo.Screens {
 
                 BasicUpdate(gameTime, elapsed);
                            
-                if (Settings.PhoneType == PhoneType.WindowsPhone) {
+                if (Settings.PhoneType == PhoneType.Android) {
                     // The very first update on this phone type runs the full game logic
                     // synchronously once, so the split sync and non-sync updates below start from
                     // a computed state rather than from nothing.
                     if (!_gameLogic.AndroidFirstRunLogic) {
-                        _gameLogic.UpdateGameLogic(gameTime);
+                        _gameLogic.UpdateGameLogic(gameTime, true);
                         _gameLogic.AndroidFirstRunLogic = true;
                     }
                     else {
@@ -405,7 +399,7 @@ namespace MideRo.Screens {
                             if (fatherDwarfUpdate == null
                                 || (fatherDwarfUpdate != null && fatherDwarfUpdate.IsCompleted)) {
                                 fatherDwarfUpdate = Task.Factory.StartNew(() => {
-                                        CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind);
+                                        CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind, false, false);
                                     }, TaskCreationOptions.PreferFairness);
                             }
                         }
@@ -413,18 +407,18 @@ namespace MideRo.Screens {
                         // thread here, before the next background run is started, so the post step
                         // never overlaps the background step that feeds it.
                         if (gameUpdateNonSync != null && gameUpdateNonSync.IsCompleted) {
-                            _gameLogic.PostUpdateGameLogicNotSync();
+                            _gameLogic.PostUpdateGameLogicNotSync(true);
                         }
                         // The next non-sync logic run starts only once the previous one completed;
                         // otherwise this frame relies on the last finished result.
                         if (gameUpdateNonSync == null || (gameUpdateNonSync != null && gameUpdateNonSync.IsCompleted)) {
                             gameUpdateNonSync = Task.Factory.StartNew(() => {
-                                _gameLogic.UpdateGameLogicNotSync(gameTime);
+                                _gameLogic.UpdateGameLogicNotSync(gameTime, true);
                             }, TaskCreationOptions.PreferFairness);
                         }
                         // This part of the logic runs every frame on the update thread,
                         // independent of whether the background task has finished.
-                        _gameLogic.UpdateGameLogicSync(gameTime);
+                        _gameLogic.UpdateGameLogicSync(gameTime, true);
                     }
                 }
                 
@@ -436,7 +430,7 @@ namespace MideRo.Screens {
                         UpdateAnimationPlayerWithValidation(gameTime);
                         if (CutSceneController.Instance.IsFatherDwarfActive &&
                             CutSceneController.Instance.IsFatherDwarfVisible) {
-                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind);
+                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind, false, false);
                         }
                     }
                     else {
@@ -451,7 +445,7 @@ namespace MideRo.Screens {
                         
                         if (CutSceneController.Instance.IsFatherDwarfActive &&
                             CutSceneController.Instance.IsFatherDwarfVisible) {
-                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind);
+                            CutSceneController.Instance.FatherDwarf.UpdateAnimation(gameTime, _level.LevelKind, false, false);
                         }
                         // Blocks until the logic task ends, so the rest of the frame, and drawing,
                         // see finished logic for this frame.
@@ -502,19 +496,19 @@ namespace MideRo.Screens {
 
         private void ThreadedVisibilityAndLogic(GameTime gameTime) {                                       
             if (_level.Metadata.LevelKind != LevelKind.Autorun) {
-                _gameLogic.UpdateGameLogic(gameTime);
+                _gameLogic.UpdateGameLogic(gameTime, true);
             }
             else {
                 // Before an autorun level is started, logic runs a single time so the scene is
                 // prepared, then pauses until the player is ready.
                 if (!_isAutorunReady) {
                     if (_singleAutorunUpdate) {
-                        _gameLogic.UpdateGameLogic(gameTime);
+                        _gameLogic.UpdateGameLogic(gameTime, true);
                         _singleAutorunUpdate = false;
                     }
                 }
                 else {
-                    _gameLogic.UpdateGameLogic(gameTime);
+                    _gameLogic.UpdateGameLogic(gameTime, true);
                 }
             }            
         }
@@ -859,7 +853,7 @@ namespace MideRo.Screens {
                 DrawShadows(gameTime, rs);
                 GraphicsDevice.RasterizerState = _rasterizerState;
                 if (_showUserInterfaceAndPlayer) {
-                    Drawings.DrawPlayer(gameTime, _cam, this.AmbientLightPower, _player,
+                    Drawings.DrawPlayer(gameTime, _cam, AmbientLightPower, _player,
                         _level, _technique, null, _effect);
                 }
                 if (CutSceneController.Instance.IsFatherDwarfVisible && CutSceneController.Instance.IsFatherDwarfActive) {
@@ -870,17 +864,17 @@ namespace MideRo.Screens {
                         fatherDwarf.Model.Render(_cam, fatherDwarf.PlayerFacing,
                              fatherDwarf.Position, fatherDwarf.Scale,
                              fatherDwarf.RotationQuaternion, fatherDwarf.CustomRotation, Vector3.Zero,
-                             _level, this.AmbientLightPower, _technique, _effect);
+                             _level, AmbientLightPower, _technique, _effect);
                     }
                 }
                 GraphicsDevice.RasterizerState = rs;
 
                 if (Settings.IsPhone) {
-                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, this.AmbientLightPower, _technique, _gameLogic);
+                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, AmbientLightPower, _technique, _gameLogic);
                 }
                 DrawCommons(gameTime);                
                 //Transparents
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, this.AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
                 // Reset after the shadowed scene has been drawn.
                 _level.RenderShadowMap = false;
             }
@@ -893,25 +887,25 @@ namespace MideRo.Screens {
                     GraphicsDevice.Clear(this._backgroundColor);
                 }
                 //dungeon
-                Drawings.DrawFloor(gameTime, _level, _cam, this.AmbientLightPower, _technique, _player);
+                Drawings.DrawFloor(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
                 if (Settings.IsPhone) {
-                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, this.AmbientLightPower, _technique, _gameLogic);
+                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, AmbientLightPower, _technique, _gameLogic);
                 }
                 DrawCommons(gameTime);
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, this.AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
             }
             else if (!Settings.BumpMappingEnabled && Settings.ShadowsQuality == 0) {
                 // On this phone type the scene is always drawn into the intermediate texture, even
                 // without bloom, because the final picture is composed from render targets below.
-                if (Settings.BloomLevel > 0 || Settings.PhoneType == PhoneType.WindowsPhone) {
+                if (Settings.BloomLevel > 0 || Settings.PhoneType == PhoneType.Android) {
                     // ** First pass (non bloom applied scene texture)            
                     GraphicsDevice.SetRenderTargets(_nonBloomSceneTexture);
                     GraphicsDevice.Clear(this._backgroundColor);
                 }
-                Drawings.DrawFloor(gameTime, _level, _cam, this.AmbientLightPower, _technique, _player);
+                Drawings.DrawFloor(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
                 GraphicsDevice.RasterizerState = _rasterizerState;
                 if (_showUserInterfaceAndPlayer) {
-                    Drawings.DrawPlayer(gameTime, _cam, this.AmbientLightPower, _player,
+                    Drawings.DrawPlayer(gameTime, _cam, AmbientLightPower, _player,
                         _level, _technique, null, _effect);
                 }
 
@@ -921,16 +915,16 @@ namespace MideRo.Screens {
                         fatherDwarf.Model.Render(_cam, fatherDwarf.PlayerFacing,
                              fatherDwarf.Position, fatherDwarf.Scale,
                              fatherDwarf.RotationQuaternion, fatherDwarf.CustomRotation, Vector3.Zero,
-                             _level, this.AmbientLightPower, _technique, _effect);
+                             _level, AmbientLightPower, _technique, _effect);
                     }
                 }
 
                 GraphicsDevice.RasterizerState = rs;
                 if (Settings.IsPhone) {
-                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, this.AmbientLightPower, _technique, _gameLogic);
+                    Drawings.DrawFakeExplosion(gameTime, _level, _cam, AmbientLightPower, _technique, _gameLogic);
                 }
                 DrawCommons(gameTime);                
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, this.AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
             }            
             
             if (this._showDebugJumpFloatPlaces) {
@@ -959,12 +953,12 @@ namespace MideRo.Screens {
             // On this phone type the finished scene is copied into a target that also receives the
             // gamepad and interface, and that target then becomes the scene texture; the early
             // return keeps the interface from being drawn twice.
-            if (Settings.PhoneType == PhoneType.WindowsPhone) {
+            if (Settings.PhoneType == PhoneType.Android) {
                 GraphicsDevice.SetRenderTarget(_fullSceneRenderTargetWithUi);
                 SpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
                 SpriteBatch.Draw(_fullSceneTexture, _fullSceneRectangle, Color.White);
             }
-            if (Settings.PhoneType != PhoneType.WindowsPhone) {
+            if (Settings.PhoneType != PhoneType.Android) {
                 SpriteBatch.Begin(SpriteSortMode.Deferred, null, null, null, null, null);
             }
 
@@ -977,11 +971,11 @@ namespace MideRo.Screens {
                 _virtualGamePad.Draw(SpriteBatch);
             }
 
-            if (Settings.PhoneType != PhoneType.WindowsPhone) {
+            if (Settings.PhoneType != PhoneType.Android) {
                 SpriteBatch.End();
             }
 
-            if (Settings.PhoneType == PhoneType.WindowsPhone) {
+            if (Settings.PhoneType == PhoneType.Android) {
                 DrawInterface(gameTime, playerUi);
                 SpriteBatch.End();
                 GraphicsDevice.SetRenderTarget(null);

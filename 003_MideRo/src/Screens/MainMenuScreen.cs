@@ -10,6 +10,7 @@ using MideRo.Screens.LoadingScreen;
 using MideRo.Screens.Manager;
 using MideRo.World;
 using Microsoft.Xna.Framework;
+using FennoLia.Phone;
 
 namespace MideRo.Screens
 {

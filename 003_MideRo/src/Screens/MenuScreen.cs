@@ -263,7 +263,7 @@ namespace MideRo.Screens
             {
                 _currentTouch = touch;
                 var p = new Point((int)_currentTouch.Position.X, (int)_currentTouch.Position.Y);
-                if (Settings.PhoneType == PhoneType.WindowsPhone)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     // On this phone type, main-menu touches in the side margins are dropped before
                     // they reach hit testing. The remaining touch points are then mapped from
@@ -390,7 +390,7 @@ namespace MideRo.Screens
             {
                 ScreenManager.CurrentScreen = Screens.MainMenu;
             }
-            else if (ScreenManager.CurrentScreen == Screens.MainMenu && Settings.PhoneType == PhoneType.WindowsPhone && !Settings.PhoneHasPhysicalKeys)
+            else if (ScreenManager.CurrentScreen == Screens.MainMenu && Settings.PhoneType == PhoneType.Android && !Settings.PhoneHasPhysicalKeys)
             {
                 ScreenManager.AddScreen(new WarningExitScreen(ScreenManager), PlayerIndex.One);
 
@@ -543,7 +543,7 @@ namespace MideRo.Screens
 
 
 
-                if (Settings.PhoneType == PhoneType.WindowsPhone)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
 
                     if (ScreenManager.CurrentScreen == Screens.Options && Settings.ResolutionKind == ResolutionKinds.r480p)
@@ -646,7 +646,7 @@ namespace MideRo.Screens
                 }
                 spriteBatch.DrawString(font, LocalizationHelper.GetText(LocalizationStrings.HighScorePoints) + " " + _pointsAnimatedIncrease, new Vector2(ScreenManager.HighScoresRectangle.Left + (int)(0.1 * Settings.xRes), ScreenManager.HighScoresRectangle.Top + (int)(0.3 * Settings.yRes) + yOtherOffset), FontColors.DarkRed, 0, Vector2.Zero, other, SpriteEffects.None, 0);
 
-                if (Settings.PhoneType == PhoneType.WindowsPhone)
+                if (Settings.PhoneType == PhoneType.Android)
                 {
                     // The lookups are started once per visit and then polled on each draw;
                     // creating a new task every frame would fire a query on every frame.

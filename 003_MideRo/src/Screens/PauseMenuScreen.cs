@@ -1,5 +1,4 @@
 using MideRo.Localization;
-using MideRo.Levels;
 using MideRo.Others;
 using MideRo.Phone;
 using MideRo.Screens.LoadingScreen;

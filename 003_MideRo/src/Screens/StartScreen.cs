@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using FennoLia.Phone;
-using MideRo.Levels;
 using MideRo.Localization;
 using MideRo.Others;
 using MideRo.Phone;
@@ -185,7 +184,7 @@ MyDelegate TestDelegate = new MyDelegate(DoSomething);
         private void GetPromoTextAndDisplayScreen(IAsyncResult ar)
         {
             string promoAddress = string.Empty;
-            if (Settings.PhoneType == PhoneType.WindowsPhone)
+            if (Settings.PhoneType == PhoneType.WindowsPhone_Pc)
             {
                 promoAddress = _promoAddressWP;
             }

@@ -34,7 +34,7 @@ namespace MideRo.World
         int _thirdSummonerHandsModel;
 
         public int CurrentState = 0;
-        public BossModelStates CurrentModelState = BossModelStates.Normal;
+        public BossModelStates CurrentModelState = BossModelStates.Standard;
 
 
         public int BossModelStandardId= -1;
@@ -281,7 +281,7 @@ namespace MideRo.World
                     _level.Doodads[_fireWizardFirstHandModel].Position = _level.Doodads[_fireWizardFirstHandModel].OrgPosition;
                     _level.Doodads[_fireWizardSecondHandModel].Position = _level.Doodads[_fireWizardSecondHandModel].OrgPosition;
                 }
-                else if (CurrentModelState == BossModelStates.Normal)
+                else if (CurrentModelState == BossModelStates.Standard)
                 {
                     Vector3 positionOld = _level.Doodads[BossModelStandardId].Position;
                     Vector3 positionNew = _level.Doodads[BossModelHandsId].Position;
@@ -381,12 +381,12 @@ namespace MideRo.World
         }
 
         /// <summary>
-        /// Summoner ids 1 to 3 map to the normal pose in the stone state and to the hands pose
-        /// otherwise; any other id gives -1.
+        /// Summoner ids 1 to 3 map to the normal pose while they rise (PrepareSummoners) and to
+        /// the hands pose otherwise; any other id gives -1.
         /// </summary>
         internal int GetSummonerModelIndex(int summonerId)
         {
-            if(_level.Boss.CurrentState == (int)BossSecondLevelStates.StoneState)
+            if(_level.Boss.CurrentState == (int)BossSecondLevelStates.PrepareSummoners)
             {
                 if (summonerId == 1)
                 {

@@ -6,6 +6,7 @@ namespace FennoLia.Phone
     public enum PhoneType
     {
         Android,
-        WindowsPhone_Pc
+        WindowsPhone_Pc,
+        IOS
     }
 }

@@ -48,7 +48,7 @@ namespace MideRo.Graphics.FoliagePositioned
 
             // On iOS these three parameters are never fetched, and Draw skips setting them on the
             // same condition.
-            if (Settings.PhoneType != MideRo.PhoneType.IOS)
+            if (Settings.PhoneType != FennoLia.Phone.PhoneType.IOS)
             {
                 _windDirectionParameter = _billboardEffect.Parameters["WindDirection"];
                 _windWaveSize = _billboardEffect.Parameters["WindWaveSize"];
@@ -91,7 +91,7 @@ namespace MideRo.Graphics.FoliagePositioned
                 _fogNearParameter.SetValue(lev.FogNear);
                 _fogFarParameter.SetValue(lev.FogFar);
                 
-                if (Settings.PhoneType != MideRo.PhoneType.IOS)
+                if (Settings.PhoneType != FennoLia.Phone.PhoneType.IOS)
                 {
                     _windDirectionParameter.SetValue(new Vector3(1, 0, 0));
                     _windWaveSize.SetValue(0.1f);

@@ -30,9 +30,9 @@ namespace MideRo.Graphics.Grass {
             _windAmountParameter = _billboardEffect.Parameters["WindAmount"];
             _windTimeParameter = _billboardEffect.Parameters["WindTime"];
             _randomParameter = _billboardEffect.Parameters["random"];
-            // Only Normal phones bind the extra wind parameters; Draw sets them under the same
+            // Only Android phones bind the extra wind parameters; Draw sets them under the same
             // check, because on other phone types they stay null.
-            if (Settings.PhoneType == PhoneTypes.Normal) {
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android) {
                 _windDirectionParameter = _billboardEffect.Parameters["WindDirection"];
                 _windWaveSize = _billboardEffect.Parameters["WindWaveSize"];
                 _windRandomness = _billboardEffect.Parameters["WindRandomness"];
@@ -69,7 +69,7 @@ namespace MideRo.Graphics.Grass {
                 _fogColorParameter.SetValue(lev.FogColor.Value);
                 _fogNearParameter.SetValue(lev.FogNear);
                 _fogFarParameter.SetValue(lev.FogFar);
-                if (Settings.PhoneType == PhoneTypes.Normal) {
+                if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android) {
                     _windDirectionParameter.SetValue(new Vector3(1, 0.00f, 0f));
                     _windWaveSize.SetValue(0.10f);
                     _windRandomness.SetValue(1f);

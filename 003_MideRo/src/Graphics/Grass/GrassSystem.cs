@@ -5,7 +5,6 @@ using MideRo.Player;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using PlatformerServices.Models;
 
 namespace MideRo.Graphics.Grass
 {

@@ -197,8 +197,8 @@ namespace MideRo.Graphics.ItemParticles {
 
         private bool CanHaveParticles(ItemKind itemKind) {
             switch (itemKind) {
-                case ItemKind.ammo:
-                case ItemKind.key:
+                case ItemKind.special_jump:
+                case ItemKind.special_speed:
                     return false;
                 default:
                     return true;

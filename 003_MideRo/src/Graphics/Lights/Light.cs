@@ -15,7 +15,7 @@ namespace MideRo.Graphics.Lights
         #region Contructors
         /// <summary>
         /// Item lights sit at the item's original height: while bouncing the current offset from
-        /// OrgPosition is applied in the opposite direction. Only cherry and diamond get a colour;
+        /// OrgPosition is applied in the opposite direction. Only life and diamond get a colour;
         /// other kinds leave Color at its default zero vector.
         /// </summary>
         public Light(Item item)
@@ -41,7 +41,7 @@ namespace MideRo.Graphics.Lights
 
             switch(item.ItemKind)
             {
-                case MideRo.Logics.ItemKind.cherry:
+                case MideRo.Logics.ItemKind.life:
                     {
                         Color = Color.Red.ToVector4();
                         break;

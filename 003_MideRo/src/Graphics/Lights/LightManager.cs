@@ -191,14 +191,14 @@ namespace MideRo.Graphics.Lights
             {
                 switch(item.ItemKind)
                 {
-                    case MideRo.Logics.ItemKind.cherry:
+                    case MideRo.Logics.ItemKind.life:
                         {
                             if (item.Position.X > lastCherryX + 1.5f)
                             {
                                 lastCherryX = item.Position.X;
                                 Light light = new Light(item);
                                 // A removed item fades its light with its shrinking scale; a
-                                // cherry at scale 0.1 gives half intensity (0.1 / 0.2).
+                                // life item at scale 0.1 gives half intensity (0.1 / 0.2).
                                 if (item.RemovedTime != default(DateTime))
                                 {
                                     light.Intensity *= (float)(item.Scale / 0.2f);
@@ -226,7 +226,7 @@ namespace MideRo.Graphics.Lights
 
             // On this device the shader technique switches to the unlit variant when no lights are
             // active.
-            if (Settings.PhoneType == PhoneTypes.Nexus7)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
             {
                 if (!this.Lights.Any())
                 {

@@ -3,6 +3,8 @@ using MideRo.Graphics.ModelBase;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using FennoLia.Phone;
+using MideRo.Logics;
 
 namespace MideRo.Graphics.Particles
 {
@@ -111,8 +113,8 @@ namespace MideRo.Graphics.Particles
                     ScrapModel.WorldParameterList[j].SetValue(
                        ScrapModel.ModelTransforms[mesh.ParentBone.Index] * worldMatrix);
 
-                    // Only on Windows Phone is transparency forced fully opaque.
-                    if (Settings.PhoneType == PhoneType.WindowsPhone)
+                    // Only on Android is transparency forced fully opaque.
+                    if (Settings.PhoneType == PhoneType.Android)
                     {
                         ScrapModel.TransparencyParameterList[j].SetValue(1f);
                     }

@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MideRo.Graphics._2d.HUD;
 
 namespace MideRo.Logics.Boss
 {

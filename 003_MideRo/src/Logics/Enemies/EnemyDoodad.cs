@@ -64,9 +64,9 @@ namespace MideRo.Logics.Enemies
             _doodad = doodad;
 
             var modelName = doodad.ModelName;
-            // On Xbox_360 the "_LOD" suffix is removed, so LOD models share the scale modifier of
+            // On Android the "_LOD" suffix is removed, so LOD models share the scale modifier of
             // their base model.
-            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Xbox_360)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
             {
                 modelName = modelName.Replace("_LOD", string.Empty);
             }
@@ -111,7 +111,7 @@ namespace MideRo.Logics.Enemies
             _doodad = doodad;
 
             var modelName = doodad.ModelName;
-            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Xbox_360)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
             {
                 modelName = modelName.Replace("_LOD", string.Empty);
             }
@@ -143,13 +143,13 @@ namespace MideRo.Logics.Enemies
             if (model != null)
             {
                 // On a later pass the vertex data is read back once and cached, so a rotating
-                // enemy does not pull the GPU buffer every frame. On Xbox_360 the cache is never
+                // enemy does not pull the GPU buffer every frame. On Android the cache is never
                 // filled, because that platform takes its bounds from stored boxes.
                 if (!isInitial)
                 {
                     if (this._vertexDataMeshParts == null)
                     {
-                        if (Settings.PhoneType != FennoLia.Phone.PhoneType.Xbox_360)
+                        if (Settings.PhoneType != FennoLia.Phone.PhoneType.Android)
                         {
                             this.ComputeVertexDataMeshParts();
                         }
@@ -159,7 +159,7 @@ namespace MideRo.Logics.Enemies
                 Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
                 Vector3 max = new Vector3(float.MinValue, float.MinValue, float.MinValue);
 
-                // Desktop and WindowsPhone_Pc read real vertices. Xbox_360 uses the stored box for
+                // Desktop and WindowsPhone_Pc read real vertices. Android uses the stored box for
                 // the model. On any other phone type, min and max keep their float.MaxValue and
                 // float.MinValue starting values, so the box built below is inverted.
                 if (Settings.IsPhone == false || (Settings.IsPhone == true && Settings.PhoneType == FennoLia.Phone.PhoneType.WindowsPhone_Pc))
@@ -214,7 +214,7 @@ namespace MideRo.Logics.Enemies
                         }
                     }
                 }
-                else if (Settings.PhoneType == FennoLia.Phone.PhoneType.Xbox_360)
+                else if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                 {
                     // This is keyed by the unmodified ModelName, with "_LOD" still in it, unlike
                     // the scale lookup in the constructor. A model missing from the repository

@@ -3,10 +3,8 @@ using System.Linq;
 using MideRo.Localization;
 using MideRo.Others;
 using MideRo.Phone;
-using MideRo.Screens.Controls;
 using MideRo.Screens.LoadingScreen;
 using MideRo.Screens.Manager;
-using MideRo.Sound;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -29,7 +27,7 @@ namespace MideRo.Screens.Credits
 
             _screenManager = screenManager;
 
-            if (Settings.PhoneType == PhoneTypeEnum.Android)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
             {
                 PhoneHelpersLibrary.Instance.KeepScreenAwakeOn(_screenManager.GameStateManagementGame.AndroidActivity);
             }
@@ -81,7 +79,7 @@ namespace MideRo.Screens.Credits
                 // be turned off here too.
                 if (collection.Any() || kbState.GetPressedKeys().Any() || LibraryOthers.IsAnyGamePadButtonPressed(gpState, PlayerIndex.One))
                 {
-                    if (Settings.PhoneType == PhoneTypeEnum.Android)
+                    if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                     {
                         PhoneHelpersLibrary.Instance.KeepScreenAwakeOff(_screenManager.GameStateManagementGame.AndroidActivity);
                     }

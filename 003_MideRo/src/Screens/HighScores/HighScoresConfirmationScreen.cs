@@ -4,7 +4,6 @@ using MideRo.Others;
 using MideRo.Phone;
 using MideRo.Screens.LoadingScreen;
 using MideRo.Screens.Manager;
-using MideRo.Sound;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 

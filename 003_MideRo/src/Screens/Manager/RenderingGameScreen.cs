@@ -24,7 +24,6 @@ using MideRo.Graphics.PostProcessing;
 using MideRo.Graphics.PostProcessing.DepthOfField;
 using MideRo.Graphics.ResurrectionParticles;
 using MideRo.Graphics.ShieldParticles;
-using MideRo.Graphics.Sky;
 using MideRo.Graphics.SmokeFireParticles;
 using MideRo.Graphics.VolumetricClouds;
 using MideRo.Graphics.Water;
@@ -32,7 +31,7 @@ using MideRo.Logics;
 using MideRo.Others;
 using MideRo.Player;
 using MideRo.Screens;
-using MideRo.StringTable;
+using FennoLia.Phone;
 using MideRo.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -40,7 +39,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
-using MideRo.Util;
 
 
 namespace MideRo.Screens.Manager

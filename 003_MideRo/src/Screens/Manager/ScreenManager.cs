@@ -146,7 +146,7 @@ namespace MideRo.Screens.Manager
                 fileNameAppend = "B";
             }
 
-            if (Settings.ResolutionKind == ResolutionKinds.WvgaHigh
+            if (Settings.ResolutionKind == ResolutionKinds.Other
                 || Settings.ResolutionKind == ResolutionKinds.r1080p)
             {
                 ChooseLevelBothTexture = Content.Load<Texture2D>(@"Menu\ChooseLevel\chLevel_both");
@@ -677,13 +677,12 @@ namespace MideRo.Screens.Manager
         }
         /// <summary>
         /// If no image exists for a level, the shared Unknown image for the same resolution is
-        /// used. It returns null for resolutions outside both groups, and a missing Unknown image
-        /// throws.
+        /// used. A missing Unknown image throws.
         /// </summary>
         private Texture2D GetScreenTexture(string codeName)
         {
             Texture2D texture;
-            if (Settings.ResolutionKind == ResolutionKinds.WvgaHigh
+            if (Settings.ResolutionKind == ResolutionKinds.Other
                 || Settings.ResolutionKind == ResolutionKinds.r1080p)
             {
                 try

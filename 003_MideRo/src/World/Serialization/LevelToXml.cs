@@ -291,7 +291,7 @@ namespace MideRo.World.Serialization
             if (level.FoliageSystemReference != null)
             {
                 int currFoliageIndex = 0;
-                foreach (FoliagePositioned.FoliageElement element in level.FoliageSystemReference.FoliageElements)
+                foreach (Graphics.FoliagePositioned.FoliageElement element in level.FoliageSystemReference.FoliageElements)
                 {
                     writer.WriteStartElement("position");
                     writer.WriteAttributeString("x", element.Position.X.ToString());
@@ -332,7 +332,7 @@ namespace MideRo.World.Serialization
         {
             if (level.DustPositionedAggregations != null)
             {
-                foreach (DustPositioned.DustPositionedAggregation aggr in level.DustPositionedAggregations)
+                foreach (Graphics.DustPositioned.DustPositionedAggregation aggr in level.DustPositionedAggregations)
                 {
                     writer.WriteStartElement("dustAggregation");
                     writer.WriteAttributeString("x", aggr.Position.X.ToString());
