@@ -4,7 +4,6 @@ using Android.OS;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
-using FennoLia.Phone;
 using MideRo.Phone;
 using MideRo.Phone.Android;
 using System;
@@ -117,7 +116,7 @@ namespace MideRo
             SetContentView(_layout);
 
             g.AndroidActivity = this;
-            if (Settings.PhoneType == PhoneType.OUYA)
+            if (Settings.PhoneType == FennoLia.Phone.PhoneType.Android)
                 PhoneHelpersLibrary.Instance.KeepScreenAwakeOn(g.AndroidActivity);
             g.Run();
         }

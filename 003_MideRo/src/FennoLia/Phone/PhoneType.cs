@@ -7,6 +7,6 @@ namespace FennoLia.Phone
     {
         Android,
         WindowsPhone_Pc,
-        OUYA
+        IOS
     }
 }
