@@ -147,7 +147,7 @@ static void MakeSilentOgg(string path)
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(44100); w.Write(new byte[44100]);
     }
     Directory.CreateDirectory(Path.GetDirectoryName(path));
-    Run("oggenc", $"-Q -q 0 -o \"{path}\" \"{wav}\"");
+    Run("oggenc", $"-Q -q 0 -s 1 -o \"{path}\" \"{wav}\"");
 }
 
 // A unit cube (position, normal, texture coordinate) with one bone, one mesh and an untextured BasicEffect.
