@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Android.Content.Res;
+using Android.App;
 using MideRo.Others.Milkshape;
 using MideRo.Phone;
 using MideRo.Phone.Android;
@@ -64,7 +64,7 @@ namespace MideRo.Tests.Milkshape
             string onDisk = Path.Combine(AppContext.BaseDirectory, "Assets", path);
             Directory.CreateDirectory(Path.GetDirectoryName(onDisk));
             File.WriteAllBytes(onDisk, file);
-            ((AndroidFileSystemHelper)PhoneFileSystemHelper.Instance).SetAssetManager(new AssetManager());
+            ((AndroidFileSystemHelper)PhoneFileSystemHelper.Instance).SetAssetManager(new Activity().Assets);
             return new MilkshapeModel(path, null, false);
         }
     }

@@ -874,7 +874,7 @@ namespace MideRo.Screens {
                 }
                 DrawCommons(gameTime);                
                 //Transparents
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null, false);
                 // Reset after the shadowed scene has been drawn.
                 _level.RenderShadowMap = false;
             }
@@ -892,7 +892,7 @@ namespace MideRo.Screens {
                     Drawings.DrawFakeExplosion(gameTime, _level, _cam, AmbientLightPower, _technique, _gameLogic);
                 }
                 DrawCommons(gameTime);
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null, false);
             }
             else if (!Settings.BumpMappingEnabled && Settings.ShadowsQuality == 0) {
                 // On this phone type the scene is always drawn into the intermediate texture, even
@@ -924,7 +924,7 @@ namespace MideRo.Screens {
                     Drawings.DrawFakeExplosion(gameTime, _level, _cam, AmbientLightPower, _technique, _gameLogic);
                 }
                 DrawCommons(gameTime);                
-                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player);
+                Drawings.DrawDoodadsTransparent(gameTime, _level, _cam, AmbientLightPower, _technique, _player, null, false);
             }            
             
             if (this._showDebugJumpFloatPlaces) {
