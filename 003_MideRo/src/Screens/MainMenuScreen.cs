@@ -224,9 +224,9 @@ namespace MideRo.Screens
 
 			ScreenManager.BackgroundScreen.StopLogic();
 			ScreenManager.RemoveLastScreen();
-			// On phones the intro is found by file name only; elsewhere the full data path is
-			// needed.
-			var levelPath = "Intro.xml";
+			// On phones the intro's asset path comes from PrepareCutScenePath, as for every other
+			// cut scene; elsewhere the full data path is needed.
+			var levelPath = LibraryOthers.PrepareCutScenePath(LevelEnum.intro);
 			if (!Settings.IsPhone)
 				levelPath = @"Data\Levels\CutScenes\Intro.xml";
 			ScreenManager.GamePlayScreen = new GameplayScreen(_screenManager, levelPath, LevelKind.CutScene, true);
