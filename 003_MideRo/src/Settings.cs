@@ -1169,7 +1169,7 @@ namespace MideRo
         {
             // The element count of 6 must match StandardIndexes.Length, or SetData will not fit
             // the buffer.
-            IndexBuffer = new IndexBuffer(device, typeof(short), 6, BufferUsage.WriteOnly);
+            IndexBuffer = new IndexBuffer(device, IndexElementSize.SixteenBits, 6, BufferUsage.WriteOnly);
             IndexBuffer.SetData(StandardIndexes);
         }
 

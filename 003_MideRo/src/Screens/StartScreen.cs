@@ -89,7 +89,8 @@ new Task(new Action(() =>
 }
 MyDelegate TestDelegate = new MyDelegate(DoSomething);
                 AsyncCallback TestCallBack = new AsyncCallback(GetPromoTextAndDisplayScreen);
-                TestDelegate.BeginInvoke(TestCallBack, null);
+                // Delegate.BeginInvoke does not exist on .NET (Core); a pool task runs the same two steps.
+                Task.Run(() => { TestDelegate(); TestCallBack(null); });
 
             screenManager.CurrentScreen = Screens.StartScreen;
             _screenManager = screenManager;
