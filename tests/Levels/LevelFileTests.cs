@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Android.App;
 using MideRo.FileManager;
+using MideRo.Graphics.PostProcessing;
 using MideRo.Logics;
 using MideRo.Logics.Enemies;
 using MideRo.Others;
@@ -15,6 +15,7 @@ using MideRo.Screens.Manager;
 using MideRo.World;
 using MideRo.World.Serialization;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
 
@@ -24,19 +25,33 @@ namespace MideRo.Tests.Levels
     /// Builds levels from the shipped files (the output copy of 003_MideRo/Assets) with a real graphics device and
     /// the helper repositories empty.
     /// </summary>
-    public class LevelFileTests : IClassFixture<LevelFileTests.Device>
+    [CollectionDefinition("Started game")]
+    public class StartedGame : ICollectionFixture<LevelFileTests.Device>
     {
-        public sealed class Device : IDisposable
-        {
-            private readonly Game _game = new Game();
+    }
 
+    [Collection("Started game")]
+    public class LevelFileTests
+    {
+        /// <summary>
+        /// A started game (its settings applied) with its graphics device; the game is not run.
+        /// </summary>
+        public sealed class Device
+        {
             public GraphicsDevice GraphicsDevice { get; }
+
+            public PostProcessingShader PostProcessingShader { get; }
+
+            public ScreenManager ScreenManager { get; }
 
             public Device()
             {
-                var manager = new GraphicsDeviceManager(_game);
-                ((IGraphicsDeviceManager)manager).CreateDevice();
-                GraphicsDevice = manager.GraphicsDevice;
+                ((AndroidFileSystemHelper)PhoneFileSystemHelper.Instance).SetAssetManager(Application.Context.Assets);
+                var game = new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+                ((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
+                GraphicsDevice = game.GraphicsDevice;
+                ScreenManager = game.Components.OfType<ScreenManager>().Single();
+                PostProcessingShader = new PostProcessingShader(new ContentManager(game.Services, "Content"), GraphicsDevice);
 
                 var repositories = PersistedBetweenLevels.Instance;
                 repositories.TextureParamsHelpersRepository = new List<TextureParamsHelper>();
@@ -46,23 +61,19 @@ namespace MideRo.Tests.Levels
                 repositories.ModelWrongFrustumRepository = new HashSet<string>();
                 repositories.ModelsWithLevelOfDetail = new HashSet<string>();
             }
-
-            public void Dispose()
-            {
-                _game.Dispose();
-            }
         }
 
-        private readonly GraphicsDevice _device;
+        private readonly Device _device;
 
         public LevelFileTests(Device device)
         {
-            _device = device.GraphicsDevice;
+            _device = device;
         }
 
         private Level Load(string path)
         {
-            return new Level(new GameServiceContainer(), null, _device, new BasicEffect(_device), XElement.Load(path), null, false, null);
+            var device = _device.GraphicsDevice;
+            return new Level(new GameServiceContainer(), null, device, new BasicEffect(device), XElement.Load(path), _device.PostProcessingShader, false, null);
         }
 
         private static string Shipped(string name)
@@ -115,8 +126,9 @@ namespace MideRo.Tests.Levels
 
     /// <summary>
     /// InitLevelData lists the shipped level files through the Android asset stand-in and unlocks them from the saved
-    /// profile; the screen manager is used without a game (only its level list is touched).
+    /// profile, in the screen manager of a started game.
     /// </summary>
+    [Collection("Started game")]
     public class LevelUnlockTests
     {
         private sealed class SavedProfile : IFileManager
@@ -137,25 +149,30 @@ namespace MideRo.Tests.Levels
             public void SaveConfiguration(Configuration conf) { }
         }
 
-        private static IEnumerable<int> ActiveAfterInit(ProfileInformationLocal profile)
+        private readonly ScreenManager _screenManager;
+
+        public LevelUnlockTests(LevelFileTests.Device game)
         {
-            var screenManager = (ScreenManager)RuntimeHelpers.GetUninitializedObject(typeof(ScreenManager));
+            _screenManager = game.ScreenManager;
+        }
+
+        private IEnumerable<int> ActiveAfterInit(ProfileInformationLocal profile)
+        {
             foreach (var metadata in LevelManager.Instance.GetAll().Values)
             {
                 metadata.IsActive = false;
             }
             PersistedBetweenLevels.Instance.FileManager = new SavedProfile(profile);
 
-            screenManager.InitLevelData();
+            _screenManager.InitData();
 
-            Assert.Equal(11, screenManager.LevelData.Count);
-            return screenManager.LevelData.Where(l => l.Item2.IsActive).Select(l => l.Item2.LevelId).OrderBy(id => id).ToList();
+            Assert.Equal(11, _screenManager.LevelData.Count);
+            return _screenManager.LevelData.Where(l => l.Item2.IsActive).Select(l => l.Item2.LevelId).OrderBy(id => id).ToList();
         }
 
         [Fact]
         public void LevelsBelowTheSavedOneAreActiveAndTheBonusLevelOnlyWithItsFlag()
         {
-            ((AndroidFileSystemHelper)PhoneFileSystemHelper.Instance).SetAssetManager(Application.Context.Assets);
 
             // MesosoicPark is 8th in play order: the six playable levels before it are unlocked, the bonus level is not.
             Assert.Equal(new[] { 1, 2, 3, 5, 6, 7 }, ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.MesosoicPark }));
