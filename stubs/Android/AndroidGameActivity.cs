@@ -12,6 +12,8 @@ namespace Microsoft.Xna.Framework
     {
         private Game _game;
 
+        internal Game Game => _game;
+
         /// <summary>
         /// Raised by the game's first update.
         /// </summary>

@@ -5,6 +5,7 @@ using System.Reflection;
 using Android.App;
 using Android.Views;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 
 internal static class Program
@@ -26,11 +27,41 @@ internal static class Program
         activity.GameLoopStarted += (sender, e) =>
         {
             TouchPanel.EnableMouseTouchPoint = true;
+            activity.Game.Components.Add(new MouseTouch(activity.Game));
             activity.OnStart();
             activity.OnResume();
             activity.OnWindowFocusChanged(true);
         };
         activity.OnCreate(null);
         activity.OnStop();
+    }
+}
+
+/// <summary>
+/// DesktopGL's window turns no mouse events into touches, so the left button is fed to the touch panel as one finger,
+/// through the touch panel's own (internal) event entry.
+/// </summary>
+internal class MouseTouch : GameComponent
+{
+    private static readonly FieldInfo TouchPanelStateField = typeof(GameWindow).GetField("TouchPanelState", BindingFlags.NonPublic | BindingFlags.Instance);
+    private static readonly MethodInfo AddEvent = typeof(TouchPanelState).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Instance,
+        new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) });
+
+    private bool _wasPressed;
+
+    public MouseTouch(Game game) : base(game)
+    {
+    }
+
+    public override void Update(GameTime gameTime)
+    {
+        var mouse = Mouse.GetState();
+        bool pressed = mouse.LeftButton == ButtonState.Pressed;
+        if (pressed || _wasPressed)
+        {
+            var state = !pressed ? TouchLocationState.Released : _wasPressed ? TouchLocationState.Moved : TouchLocationState.Pressed;
+            AddEvent.Invoke(TouchPanelStateField.GetValue(Game.Window), new object[] { 0, state, new Vector2(mouse.X, mouse.Y), true });
+        }
+        _wasPressed = pressed;
     }
 }

@@ -34,6 +34,8 @@ namespace MideRo.Screens
 		public BackgroundScreen(ScreenManager screenManager)
 			: base(screenManager)
 		{
+			// The menus stop the newest background's logic before a level loads.
+			screenManager.BackgroundScreen = this;
 		}
 
 		#endregion
