@@ -437,6 +437,8 @@ namespace MideRo.Player
         {
             if (level.StartingTile != null)
             {
+                // As on resurrection, the tile is known before the first move reads it.
+                this.TileStandingOn = level.StartingTile;
                 this.SetPosition(level.StartingTile);
             }
             else
