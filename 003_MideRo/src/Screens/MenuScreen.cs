@@ -650,15 +650,17 @@ namespace MideRo.Screens
                 {
                     // The lookups are started once per visit and then polled on each draw;
                     // creating a new task every frame would fire a query on every frame.
+                    // The repository fetches its key when first made, which blocks and throws when offline:
+                    // on a pool task that failure faults the lookup instead of the draw.
                     if (_bestPointResultsTask == null)
                     {
-                        _bestPointResultsTask = EndLevelStatsRepository.Instance.GetTopResultsByPoints(3,
-                            ScreenManager.CurrentLevel.Metadata.LevelId);
+                        _bestPointResultsTask = Task.Run(() => EndLevelStatsRepository.Instance.GetTopResultsByPoints(3,
+                            ScreenManager.CurrentLevel.Metadata.LevelId));
                     }
                     if (_bestTimeResultsTask == null)
                     {
-                        _bestTimeResultsTask = EndLevelStatsRepository.Instance.GetTopResultsByTime(3,
-                            ScreenManager.CurrentLevel.Metadata.LevelId);
+                        _bestTimeResultsTask = Task.Run(() => EndLevelStatsRepository.Instance.GetTopResultsByTime(3,
+                            ScreenManager.CurrentLevel.Metadata.LevelId));
                     }
 
                     // The best-results panel appears only once both lookups have finished without
