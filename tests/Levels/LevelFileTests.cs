@@ -11,6 +11,7 @@ using MideRo.Logics.Enemies;
 using MideRo.Others;
 using MideRo.Phone;
 using MideRo.Phone.Android;
+using MideRo.Screens;
 using MideRo.Screens.Manager;
 using MideRo.World;
 using MideRo.World.Serialization;
@@ -178,6 +179,18 @@ namespace MideRo.Tests.Levels
             Assert.Equal(new[] { 1, 2, 3, 5, 6, 7 }, ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.MesosoicPark }));
             Assert.Equal(new[] { 1, 2, 3, 5, 6, 7, 8 }, ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.MesosoicPark, IsBonusLevelUnlocked = true }));
             Assert.Empty(ActiveAfterInit(null));
+        }
+
+        [Fact]
+        public void TheMainMenuOffersTheUnlockedLevelsBeforeAnyConfigurationIsSaved()
+        {
+            ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.town2 });
+            Settings.Instance.Configuration = null;
+            PersistedBetweenLevels.Instance.ShowedFbNotification = false;
+
+            var menu = new MainMenuScreen(_screenManager, false);
+
+            Assert.True(menu.MenuEntries[2].IsActive);
         }
     }
 }
