@@ -2662,9 +2662,9 @@ namespace MideRo.Player
 
                     if (isCampaignMode)
                     {
-                        // When the next level is cut1, progress is saved as level id 10 instead,
-                        // so a resumed campaign does not replay the cut scene.
-                        localInfo.CurrentLevelId = (nextLevelId == (int)LevelEnum.cut1 ? 10 : nextLevelId);
+                        // When the next level is cut1, progress is saved as the level after it,
+                        // town2, so a resumed campaign does not replay the cut scene.
+                        localInfo.CurrentLevelId = (nextLevelId == (int)LevelEnum.cut1 ? (int)LevelEnum.town2 : nextLevelId);
                     }
 
                     PersistedBetweenLevels.Instance.FileManager.SaveLocalProfileInformation(localInfo);
