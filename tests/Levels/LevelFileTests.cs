@@ -114,6 +114,19 @@ namespace MideRo.Tests.Levels
             Assert.Equal(expected, Describe(again));
         }
 
+        [Fact]
+        public void TheAutorunLevelsEdgesAreGroundInsideItsDeathPlaces()
+        {
+            // Steering moves the runner sideways with no tile check, and MoveForward never leaves a tile the
+            // runner can't stand on: between start and finish every tile is ground, the edge rows inside death places.
+            var level = Load(Shipped("SpaceChase.xml"));
+            var run = level.Tiles.Where(t => t.X >= level.StartingTile.X && t.X <= level.FinishTiles.Max(f => f.X)).ToList();
+
+            Assert.All(run, t => Assert.True(t.PlayerCanStand));
+            Assert.All(run.Where(t => t.Z == 0 || t.Z == level.LevelSize.Y - 1),
+                t => Assert.Contains(level.DeathPlaces, d => d.BoundingBox.Contains(t.BoundingBox) == ContainmentType.Contains));
+        }
+
         private static IEnumerable<string> Describe(Level level)
         {
             return new[] { $"{level.Codename} {level.LevelKind} {level.LevelSize} start {level.StartingTile.X},{level.StartingTile.Z}" }
