@@ -58,7 +58,7 @@ namespace SolviVan.Encryption
                 {
                     using (var CryptoStream = new CryptoStream(MemStream, Decryptor, CryptoStreamMode.Read))
                     {
-                        ByteCount = CryptoStream.Read(PlainTextBytes, 0, PlainTextBytes.Length);
+                        ByteCount = CryptoStream.ReadAtLeast(PlainTextBytes, PlainTextBytes.Length, false);
                     }
                 }
             }

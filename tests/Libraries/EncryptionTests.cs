@@ -9,9 +9,10 @@ namespace MideRo.Tests.Libraries
         [Fact]
         public void EncryptThenDecryptGivesTheTextBack()
         {
-            string cipher = AESEncryption.Encrypt("cosmos key ąę", "password");
-            Assert.NotEqual("cosmos key ąę", cipher);
-            Assert.Equal("cosmos key ąę", AESEncryption.Decrypt(cipher, "password"));
+            const string text = "cosmos key ąę, zażółć gęślą jaźń: more than two blocks long";
+            string cipher = AESEncryption.Encrypt(text, "password");
+            Assert.NotEqual(text, cipher);
+            Assert.Equal(text, AESEncryption.Decrypt(cipher, "password"));
         }
 
         [Fact]
