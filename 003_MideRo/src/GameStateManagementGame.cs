@@ -44,7 +44,8 @@ namespace MideRo
             Content.RootDirectory = "Content";
 
             // The saved configuration decides quality, frame cap and language; without one the
-            // quality is detected for the phone. Every start counts as one more launch.
+            // quality is detected for the phone and a configuration is made from it, with the
+            // phone's language and Options' default values. Every start counts as one more launch.
             if (PersistedBetweenLevels.Instance.FileManager == null)
             {
                 PersistedBetweenLevels.Instance.InitManager();
@@ -52,11 +53,13 @@ namespace MideRo
             Configuration conf = PersistedBetweenLevels.Instance.FileManager.LoadConfiguration();
             Settings.Instance.PrefferedResolution = Settings.yDeviceRes >= 720 ? ResolutionKinds.r720p : ResolutionKinds.r480p;
             Settings.Instance.SetPhoneSettings(conf);
-            if (conf != null)
+            if (conf == null)
             {
-                conf.Launched++;
-                PersistedBetweenLevels.Instance.FileManager.SaveConfiguration(conf);
+                conf = new Configuration { QualityLevel = (int)Settings.PhoneQualityLevel, Language = (int)Settings.GetDefaultLanguage(), MusicLevel = 10, SoundLevel = 10 };
+                Settings.Language = (Localization.LocalizationLanguages)conf.Language;
             }
+            conf.Launched++;
+            PersistedBetweenLevels.Instance.FileManager.SaveConfiguration(conf);
             Settings.Instance.Configuration = conf;
             _graphics.IsFullScreen = Settings.IsFullScreen;
             TargetElapsedTime = TimeSpan.FromSeconds(1.0 / Settings.LimitFps);

@@ -59,6 +59,22 @@ namespace MideRo.Tests.Core
         }
 
         [Fact]
+        public void AFirstStartSavesTheDetectedConfigurationAndTheNextStartLoadsIt()
+        {
+            new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+
+            var saved = new AndroidManager().LoadConfiguration();
+            Assert.Equal(((int)Settings.PhoneQualityLevel, 1, 10, 10, false), (saved.QualityLevel, saved.Launched, saved.MusicLevel, saved.SoundLevel, saved.ConserveBattery));
+
+            const string marker = "second start";
+            GameConsole.Instance.WriteLine(marker);
+            new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+
+            Assert.Equal(2, new AndroidManager().LoadConfiguration().Launched);
+            Assert.DoesNotContain(GameConsole.Instance.GetLastMessages().SkipWhile(m => m != marker), m => m.StartsWith("avg = "));
+        }
+
+        [Fact]
         public void ScreensAreAddedOnTopAndRemovedWithoutLoadingBeforeTheDeviceExists()
         {
             var game = new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));

@@ -47,6 +47,8 @@ namespace MideRo.Tests.Levels
 
             public Device()
             {
+                // The start saves its configuration: it goes to a folder of the tests' own.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
                 ((AndroidFileSystemHelper)PhoneFileSystemHelper.Instance).SetAssetManager(Application.Context.Assets);
                 var game = new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
                 ((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
@@ -192,18 +194,6 @@ namespace MideRo.Tests.Levels
             Assert.Equal(new[] { 1, 2, 3, 5, 6, 7 }, ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.MesosoicPark }));
             Assert.Equal(new[] { 1, 2, 3, 5, 6, 7, 8 }, ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.MesosoicPark, IsBonusLevelUnlocked = true }));
             Assert.Empty(ActiveAfterInit(null));
-        }
-
-        [Fact]
-        public void TheMainMenuOffersTheUnlockedLevelsBeforeAnyConfigurationIsSaved()
-        {
-            ActiveAfterInit(new ProfileInformationLocal { CurrentLevelId = (int)LevelEnum.town2 });
-            Settings.Instance.Configuration = null;
-            PersistedBetweenLevels.Instance.ShowedFbNotification = false;
-
-            var menu = new MainMenuScreen(_screenManager, false);
-
-            Assert.True(menu.MenuEntries[2].IsActive);
         }
     }
 }

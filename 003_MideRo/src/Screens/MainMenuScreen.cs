@@ -131,11 +131,10 @@ namespace MideRo.Screens
 				PhoneHelpersLibrary.Instance.KeepScreenAwakeOff(ScreenManager.GameStateManagementGame.AndroidActivity);
 
 			// The social notice is shown at most once per run, only with internet, unlocked levels
-			// and on every third launch; it fires 5 seconds later. Launches are counted only once a
-			// configuration is saved (Options), so without one no launch is counted yet.
+			// and on every third launch; it fires 5 seconds later.
 			if (PhoneHelpersLibrary.Instance.IsInternetAccess() && !PersistedBetweenLevels.Instance.ShowedFbNotification)
 				if (levelsAvailable)
-					if (Settings.Instance.Configuration?.Launched > 0 && Settings.Instance.Configuration.Launched % 3 == 0)
+					if (Settings.Instance.Configuration.Launched > 0 && Settings.Instance.Configuration.Launched % 3 == 0)
 					{
 						ScreenManager.NotifyFacebookLeft = DateTime.Now.AddSeconds(5);
 						PersistedBetweenLevels.Instance.ShowedFbNotification = true;
