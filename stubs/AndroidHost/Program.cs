@@ -1,5 +1,6 @@
 // Plays Android's part: creates the game's launcher activity and calls its lifecycle in Android's order. The phone's
 // touch screen is the mouse. Arguments: the screen's width and height in pixels (1280 720 when left out).
+using System;
 using System.Linq;
 using System.Reflection;
 using Android.App;
@@ -38,8 +39,12 @@ internal static class Program
 }
 
 /// <summary>
-/// DesktopGL's window turns no mouse events into touches, so the left button is fed to the touch panel as one finger,
-/// through the touch panel's own (internal) event entry.
+/// DesktopGL's window turns no mouse events into touches, so the left button is fed to the touch panel, through its own
+/// (internal) event entry, as a finger that is pressed, moved and released with the button: the stick, the buttons in
+/// play and Options' values react at once, and menu entries fire when it is lifted. The menu icons act only on a
+/// phone's quick tap, pressed and released in one frame, so a click (let go within ClickLimit, not moved past
+/// MoveLimit pixels) also lands as such a tap, by a second finger, one frame before the first is lifted: a menu entry
+/// still fires once. It runs before the screen manager, so the game reads each event in the frame it is sent.
 /// </summary>
 internal class MouseTouch : GameComponent
 {
@@ -47,21 +52,59 @@ internal class MouseTouch : GameComponent
     private static readonly MethodInfo AddEvent = typeof(TouchPanelState).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Instance,
         new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) });
 
-    private bool _wasPressed;
+    private static readonly TimeSpan ClickLimit = TimeSpan.FromSeconds(0.35);
+    private const float MoveLimit = 8;
+    private const int TapFinger = 1;
+
+    private bool _held;
+    private Vector2 _pressPosition;
+    private TimeSpan _pressTime;
+    private Vector2? _liftAfterTap;
 
     public MouseTouch(Game game) : base(game)
     {
+        UpdateOrder = -1;
     }
 
     public override void Update(GameTime gameTime)
     {
         var mouse = Mouse.GetState();
+        var position = new Vector2(mouse.X, mouse.Y);
         bool pressed = mouse.LeftButton == ButtonState.Pressed;
-        if (pressed || _wasPressed)
+        if (_liftAfterTap is Vector2 liftPosition)
         {
-            var state = !pressed ? TouchLocationState.Released : _wasPressed ? TouchLocationState.Moved : TouchLocationState.Pressed;
-            AddEvent.Invoke(TouchPanelStateField.GetValue(Game.Window), new object[] { 0, state, new Vector2(mouse.X, mouse.Y), true });
+            Send(0, TouchLocationState.Released, liftPosition, true);
+            _liftAfterTap = null;
         }
-        _wasPressed = pressed;
+        else if (_held && pressed)
+        {
+            Send(0, TouchLocationState.Moved, position, true);
+        }
+        else if (_held)
+        {
+            _held = false;
+            if (gameTime.TotalGameTime - _pressTime <= ClickLimit && Vector2.Distance(_pressPosition, position) <= MoveLimit)
+            {
+                Send(TapFinger, TouchLocationState.Pressed, position, false);
+                Send(TapFinger, TouchLocationState.Released, position, false);
+                _liftAfterTap = position;
+            }
+            else
+            {
+                Send(0, TouchLocationState.Released, position, true);
+            }
+        }
+        else if (pressed)
+        {
+            Send(0, TouchLocationState.Pressed, position, true);
+            _held = true;
+            _pressPosition = position;
+            _pressTime = gameTime.TotalGameTime;
+        }
+    }
+
+    private void Send(int finger, TouchLocationState state, Vector2 position, bool isMouse)
+    {
+        AddEvent.Invoke(TouchPanelStateField.GetValue(Game.Window), new object[] { finger, state, position, isMouse });
     }
 }
