@@ -1,8 +1,9 @@
 // Plays Android's part: creates the game's launcher activity and calls its lifecycle in Android's order. The phone's
-// touch screen is the mouse. Arguments: the screen's width and height in pixels (1280 720 when left out).
+// touch screen is the mouse, its Back key is Backspace. Arguments: the screen's width and height in pixels (1280 720 when left out).
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Android.App;
 using Android.Views;
 using Microsoft.Xna.Framework;
@@ -29,6 +30,7 @@ internal static class Program
         {
             TouchPanel.EnableMouseTouchPoint = true;
             activity.Game.Components.Add(new MouseTouch(activity.Game));
+            activity.Game.Components.Add(new BackKey(activity.Game));
             activity.OnStart();
             activity.OnResume();
             activity.OnWindowFocusChanged(true);
@@ -107,4 +109,44 @@ internal class MouseTouch : GameComponent
     {
         AddEvent.Invoke(TouchPanelStateField.GetValue(Game.Window), new object[] { finger, state, position, isMouse });
     }
+}
+
+/// <summary>
+/// The phone's Back key is Backspace. MonoGame for Android reports Back as player one's gamepad Back button, so while
+/// Backspace is held, the Back button of an SDL virtual game controller is held; SDL maps such a controller's five
+/// buttons as a, b, x, y and back, and MonoGame opens it as player one's gamepad on the next frame. The imports bind to
+/// the SDL library that MonoGame has loaded: a second copy would not share its joysticks.
+/// </summary>
+internal class BackKey : GameComponent
+{
+    private const int GameControllerType = 1;
+    private const int ButtonCount = 5;
+    private const int BackButton = 4;
+
+    private readonly IntPtr _joystick;
+
+    static BackKey()
+    {
+        var sdl = (IntPtr)typeof(Game).Assembly.GetType("Sdl").GetField("NativeLibrary").GetValue(null);
+        NativeLibrary.SetDllImportResolver(typeof(BackKey).Assembly, (name, assembly, path) => name == "SDL2" ? sdl : IntPtr.Zero);
+    }
+
+    public BackKey(Game game) : base(game)
+    {
+        _joystick = SDL_JoystickOpen(SDL_JoystickAttachVirtual(GameControllerType, 0, ButtonCount, 0));
+    }
+
+    public override void Update(GameTime gameTime)
+    {
+        SDL_JoystickSetVirtualButton(_joystick, BackButton, (byte)(Keyboard.GetState().IsKeyDown(Keys.Back) ? 1 : 0));
+    }
+
+    [DllImport("SDL2")]
+    private static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
+
+    [DllImport("SDL2")]
+    private static extern IntPtr SDL_JoystickOpen(int deviceIndex);
+
+    [DllImport("SDL2")]
+    private static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
 }
