@@ -200,8 +200,6 @@ namespace MideRo.Screens.Manager
             
             var fontKootenay = Content.Load<SpriteFont>(@"Fonts\Kootenay");
 
-            _interfaceInstance = new Graphics.Interface(GraphicsDevice, fontMy, fontKootenay, _dualTextureEffect, Content);
-
             _audioManager = new AudioManager();
             _audioManager.Initialize(Content, false);
 
@@ -212,6 +210,9 @@ namespace MideRo.Screens.Manager
 
             // Inits all the entities within the level (particles, characters, etc...)
             PersistedBetweenLevels.Instance.Init(Content, _effect, ScreenManager);
+
+            // The interface places its notices from the icon positions that Init sets.
+            _interfaceInstance = new Graphics.Interface(GraphicsDevice, fontMy, fontKootenay, _dualTextureEffect, Content);
 
             _cam = new Camera(GraphicsDevice);
 
