@@ -305,7 +305,7 @@ namespace MideRo.Phone
                             buttons |= Buttons.B;
                         }
                     }
-                    else if (_skipButtonTexRectangle.Contains(position))
+                    else if (_skipButtonTexRectangle.Contains(tl.Position))
                     {
                         player.PostponedEndLevel = true;
                     }
