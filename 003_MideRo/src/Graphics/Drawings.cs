@@ -682,11 +682,11 @@ namespace MideRo.Graphics
             }
 
             // The returned "all" list is the opaque list with the transparent ones appended. It
-            // shares its instance with doodadsList, so AddRange also appends the transparent
-            // indices back into doodadsList.
-            _doodadsToDrawAllList = doodadsList;
+            // shares its instance with doodadsList, so the transparent indices are appended to
+            // doodadsList too, before the list is published.
+            doodadsList.AddRange(_doodadsTransparentToDrawList);
 
-            _doodadsToDrawAllList.AddRange(_doodadsTransparentToDrawList);
+            _doodadsToDrawAllList = doodadsList;
 
 
             // On boss levels, tavern walls closer to the camera than the player's distance plus 3
