@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Android.App;
@@ -37,13 +38,27 @@ namespace MideRo.Tests.Core
             Directory.Delete(_dataHome, true);
         }
 
+        /// <summary>
+        /// The started games stay referenced for the whole run: a collected game is finalized on the finalizer thread,
+        /// where its screen manager unloads content it never loaded and its SDL platform quits SDL under the device
+        /// that the level tests use, either of which ends the test run.
+        /// </summary>
+        private static readonly List<GameStateManagementGame> StartedGames = new List<GameStateManagementGame>();
+
+        private static GameStateManagementGame Start(bool backAndMenuButtonsExist)
+        {
+            var game = new GameStateManagementGame(backAndMenuButtonsExist, new Tuple<int, int>(720, 1280));
+            StartedGames.Add(game);
+            return game;
+        }
+
         [Fact]
         public void StartAppliesTheSavedConfigurationAndOpensTheFirstScreens()
         {
             var fileManager = new AndroidManager();
             fileManager.SaveConfiguration(new Configuration { QualityLevel = 3, ConserveBattery = true, Launched = 2 });
 
-            var game = new GameStateManagementGame(true, new Tuple<int, int>(720, 1280));
+            var game = Start(true);
 
             Assert.Equal(1280, Settings.xDeviceRes);
             Assert.Equal(720, Settings.yDeviceRes);
@@ -61,14 +76,14 @@ namespace MideRo.Tests.Core
         [Fact]
         public void AFirstStartSavesTheDetectedConfigurationAndTheNextStartLoadsIt()
         {
-            new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+            Start(false);
 
             var saved = new AndroidManager().LoadConfiguration();
             Assert.Equal(((int)Settings.PhoneQualityLevel, 1, 10, 10, false), (saved.QualityLevel, saved.Launched, saved.MusicLevel, saved.SoundLevel, saved.ConserveBattery));
 
             const string marker = "second start";
             GameConsole.Instance.WriteLine(marker);
-            new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+            Start(false);
 
             Assert.Equal(2, new AndroidManager().LoadConfiguration().Launched);
             Assert.DoesNotContain(GameConsole.Instance.GetLastMessages().SkipWhile(m => m != marker), m => m.StartsWith("avg = "));
@@ -77,7 +92,7 @@ namespace MideRo.Tests.Core
         [Fact]
         public void ScreensAreAddedOnTopAndRemovedWithoutLoadingBeforeTheDeviceExists()
         {
-            var game = new GameStateManagementGame(false, new Tuple<int, int>(720, 1280));
+            var game = Start(false);
             var manager = game.Components.OfType<ScreenManager>().Single();
             var screen = new TestScreen();
 
