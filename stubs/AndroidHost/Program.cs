@@ -1,5 +1,6 @@
 // Plays Android's part: creates the game's launcher activity and calls its lifecycle in Android's order. The phone's
-// touch screen is the mouse, its Back key is Backspace. Arguments: the screen's width and height in pixels (1280 720 when left out).
+// touch screen is the mouse, its Back key is Backspace. Arguments: the screen's width and height in pixels (1280 720
+// when left out).
 using System;
 using System.Linq;
 using System.Reflection;

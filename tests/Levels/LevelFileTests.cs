@@ -11,7 +11,6 @@ using MideRo.Logics.Enemies;
 using MideRo.Others;
 using MideRo.Phone;
 using MideRo.Phone.Android;
-using MideRo.Screens;
 using MideRo.Screens.Manager;
 using MideRo.World;
 using MideRo.World.Serialization;
