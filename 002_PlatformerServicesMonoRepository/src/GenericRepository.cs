@@ -20,20 +20,12 @@ namespace PlatformerServicesMono.Repository
         }
 
         /// <summary>
-        /// Returns the stored document. On any failure the exception is swallowed and the input
-        /// item is returned, so callers cannot tell a failure apart from a success.
+        /// Returns the stored document. On any failure the exception is passed on to the caller.
         /// </summary>
         public async Task<T> CreateRecord(T item)
         {
-            try
-            {
-                var dataPoint = await _container.CreateItemAsync(item);
-                return dataPoint.Resource;
-            }
-            catch (Exception)
-            {
-                return await Task.FromResult(item);
-            }
+            var dataPoint = await _container.CreateItemAsync(item);
+            return dataPoint.Resource;
         }
     }
 }
