@@ -222,7 +222,7 @@ namespace MideRo.Graphics
                     var next = _lastNext;
                     // _lastNext may be null when no tile exists to the right, since FindTile's
                     // result is stored as is.
-                    if (playerZPos < next.AverageY + 1)
+                    if (next != null && playerZPos < next.AverageY + 1)
                         playerZPos = next.AverageY + 1;
                 }
                 else
