@@ -206,6 +206,7 @@ namespace MideRo.Graphics.EndLevelParticles
 		{
 			_level = level;
 			_boundTilesParticles = new Dictionary<int, List<EndLevelParticleElement>>();
+			_endLevelParticleElements.Clear();
 			List<Tuple<int, Vector3>> particlesCoords = new List<Tuple<int, Vector3>>();
 			foreach (LevelTile tile in level.FinishTiles)
 			{
