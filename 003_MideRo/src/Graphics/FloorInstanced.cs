@@ -66,7 +66,7 @@ namespace MideRo.Graphics
             {
                 // Buffers only grow; a smaller set reuses the old one, and Discard lets the driver
                 // avoid stalling on a buffer still in use.
-                if (FloorBuffer == null || data.Length > FloorBuffer.VertexCount)
+                if (FloorBuffer == null || FloorBuffer.IsDisposed || data.Length > FloorBuffer.VertexCount)
                 {
                     if (FloorBuffer != null)
                     {
@@ -80,7 +80,7 @@ namespace MideRo.Graphics
             }
             else
             {
-                if (FloorBuffer2 == null || data.Length > FloorBuffer2.VertexCount)
+                if (FloorBuffer2 == null || FloorBuffer2.IsDisposed || data.Length > FloorBuffer2.VertexCount)
                 {
                     if (FloorBuffer2 != null)
                     {
