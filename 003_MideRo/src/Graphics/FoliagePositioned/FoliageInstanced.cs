@@ -101,6 +101,7 @@ namespace MideRo.Graphics.FoliagePositioned
             // Set on every call, including when the shared state is skipped, since each batch has
             // its own texture.
             _billboardTextureParameter.SetValue(_texture);
+            _device.BlendState = BlendState.AlphaBlend;
 
             foreach (EffectPass pass in _billboardEffect.CurrentTechnique.Passes)
             {
@@ -110,12 +111,8 @@ namespace MideRo.Graphics.FoliagePositioned
                 _device.DrawPrimitives(PrimitiveType.TriangleList, 0, _polyCount);
             }
 
-            // Only the first batch restores opaque blending, and it does so straight after its own
-            // draw, so any later batch draws with opaque blending.
-            if (!done)
-            {
-                _device.BlendState = BlendState.Opaque;
-            }
+            // Each batch restores opaque blending straight after its own draw.
+            _device.BlendState = BlendState.Opaque;
         }
     }
 }
