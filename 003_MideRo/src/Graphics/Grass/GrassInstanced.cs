@@ -78,6 +78,7 @@ namespace MideRo.Graphics.Grass {
             }
             
             _billboardTextureParameter.SetValue(_texture);
+            _device.BlendState = BlendState.AlphaBlend;
 
             foreach (var pass in _billboardEffect.CurrentTechnique.Passes) {
                 pass.Apply();
@@ -86,10 +87,8 @@ namespace MideRo.Graphics.Grass {
                 _device.DrawPrimitives(PrimitiveType.TriangleList, 0, _polyCount);
             }
            
-            // Blending goes back to opaque only when this call set it to alpha blending.
-            if (!done) {
-                _device.BlendState = BlendState.Opaque;
-            }
+            // Blending goes back to opaque after every call, since every call sets alpha blending.
+            _device.BlendState = BlendState.Opaque;
         }
     }
 }
