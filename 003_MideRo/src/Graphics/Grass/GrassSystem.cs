@@ -90,7 +90,10 @@ namespace MideRo.Graphics.Grass
                                 // Keeps generated grass off spots within 3 units of hand-placed
                                 // foliage, measured on X and Z only since Y is zeroed.
                                 if (level.FoliageElements.Any(e => GetDistance(new Vector3(x, 0, z), e.Position) < 3.0f))
+                                {
+                                    i++;
                                     continue;
+                                }
 
                                 bool isDryGrass = IsDryGrassTexture(tile.TextureSet.Name);
                                 bool grassPreferred = IsGrassPreferred(level, tile);
