@@ -639,9 +639,13 @@ namespace MideRo.Graphics
             {
                 if (Settings.ResolutionKind == ResolutionKinds.r720p)
                 {
-                    // On 720p this ratio is 1280/xRes, which is 1 when xRes is 1280. The positions
-                    // therefore stay in 800x480 units and are not stretched.
-                    positionRatio = new Vector2((float)(1280f / Settings.xRes), (float)(720f / Settings.yRes));
+                    // On 720p the 800x480 layout is scaled to the current resolution, so 1280x720
+                    // gives a ratio of 1.6 by 1.5.
+                    positionRatio = new Vector2((float)(Settings.xRes / 800f), (float)(Settings.yRes / 480f));
+                    // The hint below is scaled by the same ratio, so its place is taken in 800x480
+                    // units as well.
+                    posX = (int)(800 / 2.0 - 100);
+                    posY = (int)(480 - 0.2083 * 480);
 
                     powerupSpeedPosition *= positionRatio;
                     powerupInfoSpeedPosition *= positionRatio;
