@@ -144,8 +144,8 @@ namespace MideRo.Graphics.ItemParticles {
                 foreach (var itemParticleInstanced in _itemParticlesInstanced) {
                     var itemParticlesInstanced = _itemParticleElementsToUpdate.Where(s =>
                         s.ItemParticleKind == itemParticleInstanced.Key);
-                    // A kind with no elements this frame keeps its previous buffer contents.
-                    if (itemParticlesInstanced != null && itemParticlesInstanced.Any()) {
+                    // A kind with no elements this frame gets an empty buffer.
+                    if (itemParticlesInstanced != null) {
                         itemParticleInstanced.Value.UpdateFromElements(itemParticlesInstanced.ToList());
                     }
                 }
