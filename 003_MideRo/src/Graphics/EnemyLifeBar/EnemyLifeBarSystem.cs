@@ -149,15 +149,13 @@ namespace MideRo.Graphics.EnemyLifeBar
                         _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, NoTriangles);
                     }
 
-                    if (!isFirstFrame)
-                    {
-                        // Blend state is set back to opaque after the first bar only. Later bars
-                        // in the same frame keep drawing with that opaque state.
-                        _device.BlendState = BlendState.Opaque;
-                    }
-
-
                     isFirstFrame = true;
+                }
+
+                // Blend state is set back to opaque once the last bar has been drawn.
+                if (isFirstFrame)
+                {
+                    _device.BlendState = BlendState.Opaque;
                 }
             }
         }

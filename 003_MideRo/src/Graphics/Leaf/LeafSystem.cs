@@ -322,12 +322,13 @@ namespace MideRo.Graphics.Leaf
                                 _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 4, 0, 2);
                             }
 
-                            if (!first)
-                            {
-                                _device.BlendState = BlendState.Opaque;
-                            }
                             first = true;
                         }
+                    }
+
+                    if (first)
+                    {
+                        _device.BlendState = BlendState.Opaque;
                     }
                 }
             }
