@@ -88,7 +88,7 @@ namespace MideRo.Graphics.LeavesOnGround
                  
                 foreach (var leavesOnGroundInstanced in _leavesOnGroundInstanced)
                 {
-                    // Colours with no visible leaves get an empty list here, unlike in
+                    // Colours with no visible leaves get an empty list here, as in
                     // UpdateBuffers.
                     leavesOnGroundInstanced.Value.UpdateFromElements(elementsToUpdate.Where(s => s.Kind == leavesOnGroundInstanced.Key).ToList());
                 }
@@ -133,10 +133,9 @@ namespace MideRo.Graphics.LeavesOnGround
             { 
                 foreach (var leavesOnGroundInstanced in _leavesOnGroundInstanced)
                 {
-                    // A colour with no visible leaves is skipped, so its batch keeps the leaves it
-                    // had before.
+                    // A colour with no visible leaves gets an empty list, so its batch is emptied.
                     var elements = _leavesOnGroundElementsToUpdate.Where(s => s.Kind == leavesOnGroundInstanced.Key);
-                    if (elements != null && elements.Any())
+                    if (elements != null)
                     {
                         leavesOnGroundInstanced.Value.UpdateFromElements(elements.ToList());
                     }
