@@ -141,15 +141,15 @@ namespace MideRo.Graphics.Lights
                 }
             }
 
-            // Items counted here are lit regardless of the later slot check, so the item lights
-            // added below can push Lights past AvailableLightsNumber.
+            // Items counted here take the slots left after the lights above; crate items below
+            // share whatever slots remain.
             List<Item> itemsLight = new List<Item>();
 
             if (level.ItemsToDisappear != null && level.ItemsToDisappear.Any())
             {
                 foreach (Item item in level.ItemsToDisappear)
                 {
-                    if (this.Lights.Count < AvailableLightsNumber)
+                    if (this.Lights.Count + itemsLight.Count < AvailableLightsNumber)
                     {
                         itemsLight.Add(item);
                     }
