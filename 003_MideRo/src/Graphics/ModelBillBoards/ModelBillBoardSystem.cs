@@ -183,7 +183,7 @@ namespace MideRo.Graphics.ModelBillBoards
                 _billboardEffect.CurrentTechnique = _billboardTechnique;
                 foreach (var bb in _billBoardElements)
                 {
-                    if (bb.Texture != null)
+                    if (bb.Texture != null && _billBoardElementsBuffer.Contains(bb))
                     {
                         if (!first)
                         {
@@ -217,13 +217,13 @@ namespace MideRo.Graphics.ModelBillBoards
                             _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, BillboardVerticesCount, 0, NoTriangles);
                         }
 
-                        if (!first)
-                        {
-                            _device.BlendState = BlendState.Opaque;
-                        }
-
                         first = true;
                     }
+                }
+
+                if (first)
+                {
+                    _device.BlendState = BlendState.Opaque;
                 }
             }
         }
