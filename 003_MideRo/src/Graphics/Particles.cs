@@ -144,13 +144,13 @@ namespace MideRo.Graphics
 		/// <summary>
 		/// Device and effect state is set only when done is false. The manager passes the previous
 		/// return value, so only the first particle in a frame sets it up. The rest reuse it and
-		/// change only the texture.
+		/// change only the texture, scale and blend state.
 		/// </summary>
 		public bool Draw(bool done)
 		{
+			this._device.BlendState = BlendState.AlphaBlend;
 			if (!done)
 			{
-				this._device.BlendState = BlendState.AlphaBlend;
 				this._device.DepthStencilState = DepthStencilState.Default;
 				this._device.RasterizerState = RasterizerState.CullNone;
 				this._device.SamplerStates[0] = SamplerState.LinearClamp;
@@ -161,8 +161,8 @@ namespace MideRo.Graphics
 				_cameraPositionParameter.SetValue(_camera.CameraPosition);
 				// The billboard turns only about the vertical axis.
 				_allowedRotationDirectionParameter.SetValue(new Vector3(0, 1, 0));
-				_scaleParameter.SetValue(Scale);
 			}
+			_scaleParameter.SetValue(Scale);
 			_billboardTextureParameter.SetValue(Textures[Frame]);
 			foreach (EffectPass pass in _billboardEffect.CurrentTechnique.Passes)
 			{
@@ -279,6 +279,8 @@ namespace MideRo.Graphics
 				if (!particle.ToDelete)
 					done = particle.Draw(done);
 			}
+			if (done)
+				this._graphicsDevice.BlendState = BlendState.Opaque;
 		}
 		public ParticlesKind GetProperParticlesKind(Item item)
 		{
