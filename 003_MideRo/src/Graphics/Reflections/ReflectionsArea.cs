@@ -61,18 +61,21 @@ namespace MideRo.Graphics.Reflections
                     content[i].Normal, content[i].TextureCoordinate);
             }
 
-            // Average throws on an empty sequence, so an area with no tiles in range fails here.
+            // An area with no tiles in range gets a height of zero.
             // It averages every matched tile, including those without vertices.
-            Height = tilesInRange.Average(t => t.AverageY);
+            Height = tilesInRange.Any() ? tilesInRange.Average(t => t.AverageY) : 0f;
             // This assumes each tile holds exactly six vertices, or two triangles. Otherwise the
             // buffer size and the array given to SetData disagree.
             PolyCount = count * 2;
             var reflectionVertices = content.ToArray();
 
-            VertexBuffer = new VertexBuffer(device, 
-                VertexPositionNormalTexture.VertexDeclaration,
-                PolyCount * 3, BufferUsage.WriteOnly);
-            VertexBuffer.SetData(reflectionVertices);
+            if (PolyCount > 0)
+            {
+                VertexBuffer = new VertexBuffer(device, 
+                    VertexPositionNormalTexture.VertexDeclaration,
+                    PolyCount * 3, BufferUsage.WriteOnly);
+                VertexBuffer.SetData(reflectionVertices);
+            }
             
         }
         public void Dispose()
