@@ -208,11 +208,12 @@ namespace MideRo.Graphics.ResurrectionParticles
                         _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, BillboardCount, 0, NoTriangles);
                     }
 
-                    if (!drawn)
-                    {
-                        _device.BlendState = BlendState.Opaque;
-                    }
                     drawn = true;
+                }
+
+                if (drawn)
+                {
+                    _device.BlendState = BlendState.Opaque;
                 }
             }
 
