@@ -84,9 +84,9 @@ namespace MideRo.Graphics
         //calculates the frustum for a camera
         private Vector3 CalculateFrustum(float FarPlane, PresentationParameters pp)
         {
-            // Integer division truncates the ratio, so 1920x1080 gives 1 and a portrait back
-            // buffer gives 0, which also zeroes the X extent below.
-            int AspectRatio = pp.BackBufferWidth / pp.BackBufferHeight;
+            // Float division keeps the fractional ratio, so 1920x1080 gives about 1.78 and a
+            // portrait back buffer gives a value below 1.
+            float AspectRatio = (float)pp.BackBufferWidth / pp.BackBufferHeight;
             // Half of a 60 degree vertical field of view, scaled to the far plane. For FarPlane
             // 1000 this gives about 577.
             float FrustumHeight = (float)Math.Tan(Math.PI / 6) * FarPlane;
@@ -189,6 +189,7 @@ namespace MideRo.Graphics
             device.SetRenderTarget(null);
             // After the vertical pass, SSAOBlurred points at the live target, so the next DrawBlur
             // overwrites what it shows.
+            SSAOBlurred.Dispose();
             SSAOBlurred = SSAOTargetBlur;
         }
 
