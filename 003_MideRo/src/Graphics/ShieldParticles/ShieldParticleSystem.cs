@@ -205,9 +205,9 @@ namespace MideRo.Graphics.ShieldParticles
                         _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, BillboardCount, 0, NoTriangles);
                     }
 
-                    // The blend state is set to Opaque after the first particle, but the passes of
-                    // later particles still draw under that state.
-                    if (!drawn)
+                    // The blend state is set back to Opaque after the last particle has been
+                    // drawn.
+                    if (particleElement == _particleElements[_particleElements.Count - 1])
                     {
                         _device.BlendState = BlendState.Opaque;
                     }
