@@ -173,6 +173,11 @@ namespace MideRo.Graphics.VolumetricClouds
             // The old buffer is released before it is replaced, so rebuilding after each add or
             // remove does not pile up GPU buffers.
             InstanceVertexBuffer?.Dispose();
+            if (InstanceTransformMatrices.Count == 0)
+            {
+                InstanceVertexBuffer = null;
+                return;
+            }
 
             // Each instance takes 64 bytes, four Vector4 rows at offsets 0, 16, 32 and 48 (the
             // BlendWeight 0 to 3 elements), which is exactly one Matrix.
