@@ -338,7 +338,7 @@ namespace MideRo.Graphics
                     }
                     else
                     {
-                        effect.Parameters["diffuseLightColor"].SetValue(0);
+                        effect.Parameters["diffuseLightColor"].SetValue(Vector4.Zero);
                     }
                 }
                 mesh.Draw();

@@ -253,7 +253,7 @@ namespace MideRo.Logics
                     }
                     else
                     {
-                        currentEffect.Parameters["diffuseLightColor"].SetValue(0);
+                        currentEffect.Parameters["diffuseLightColor"].SetValue(Vector4.Zero);
                     }
 
                 }

@@ -271,7 +271,7 @@ namespace MideRo.Logics
                         }
                         else
                         {
-                            graphicsEffect.Parameters["diffuseLightColor"].SetValue(0);
+                            graphicsEffect.Parameters["diffuseLightColor"].SetValue(Vector4.Zero);
                         }
                     }
                 }
