@@ -2573,9 +2573,7 @@ namespace MideRo.Player
             foreach (var pass in _bboxEffect.CurrentTechnique.Passes)
             {
                 pass.Apply();
-                // Index buffer state is not set here, and the 36 vertices describe 12 triangles,
-                // while the draw call asks for 24.
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, _bboxBuffer.VertexCount, 0, 24);
+                device.DrawPrimitives(PrimitiveType.TriangleList, 0, _bboxBuffer.VertexCount / 3);
             }
         }
 

@@ -490,8 +490,8 @@ namespace MideRo.Logics.Boss
             {
                 pass.Apply();
 
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0,
-                    _bboxBuffer.VertexCount, 0, 24);
+                device.DrawPrimitives(PrimitiveType.TriangleList, 0,
+                    _bboxBuffer.VertexCount / 3);
             }
         }
 
