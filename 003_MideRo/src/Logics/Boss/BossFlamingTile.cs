@@ -143,6 +143,7 @@ namespace MideRo.Logics.Boss
                     {
                         // Puts the model back where it started before the next cycle begins.
                         _level.Doodads[_fireModelId].Position = _level.Doodads[_fireModelId].OrgPosition;
+                        _level.Doodads[_fireModelId].UpdateScaleWorldMatrix();
                         InitState();
                     }
                     break;
