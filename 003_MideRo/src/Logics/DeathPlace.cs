@@ -82,6 +82,7 @@ namespace MideRo.Logics
             // Clearing the effect makes the next DrawBoundingBox rebuild the cube vertices from
             // the new corners.
             this._effect = null; // refresh bounding box :)
+            this._boundingBox = null;
 
         }
 
@@ -160,9 +161,8 @@ namespace MideRo.Logics
             foreach (EffectPass pass in _effect.CurrentTechnique.Passes)
             {
                 pass.Apply();
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleList,
-                    0, 0, this._buffer.VertexCount,
-                    0, 24);
+                device.DrawPrimitives(PrimitiveType.TriangleList,
+                    0, this._buffer.VertexCount / 3);
             }
 
 
