@@ -221,10 +221,12 @@ namespace MideRo.Logics.Enemies
                     // throws here.
                     var asd = PersistedBetweenLevels.Instance.ModelsBoundingBoxesEnemyRepository[this._doodad.ModelName];
 
-                    // Only the two stored corners are transformed. Under rotation, min can end up
-                    // greater than max on some axis.
-                    min = Vector3.Transform(asd.Min, worldMatrix);
-                    max = Vector3.Transform(asd.Max, worldMatrix);
+                    // Only the two stored corners are transformed, then ordered on each axis so
+                    // that min never ends up greater than max.
+                    var transformedMin = Vector3.Transform(asd.Min, worldMatrix);
+                    var transformedMax = Vector3.Transform(asd.Max, worldMatrix);
+                    min = Vector3.Min(transformedMin, transformedMax);
+                    max = Vector3.Max(transformedMin, transformedMax);
                 }
 
                 if (isInitial)
@@ -482,7 +484,7 @@ namespace MideRo.Logics.Enemies
             foreach (var pass in basicEffect.CurrentTechnique.Passes)
             {
                 pass.Apply();
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, vertexBuffer.VertexCount, 0, 24);
+                device.DrawPrimitives(PrimitiveType.TriangleList, 0, vertexBuffer.VertexCount / 3);
             }
 
             #endregion
