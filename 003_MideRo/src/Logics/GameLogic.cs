@@ -1443,7 +1443,7 @@ namespace MideRo.Logics
                     if (doodad.Position.X < _player.Position.X - 10 && !doodIndexes.Contains(doodIndex)
                         && !doodad.IsMemoryCleaned)
                     {
-                        if (_player.LastCheckPointVisited.EnemiesSimplifieds.All(t => t.EditorId != doodIndex))
+                        if (_player.LastCheckPointVisited.EnemiesSimplifieds.All(t => t.EditorId != doodad.EditorId))
                         {
                             // HACK for RAM and GC issue in Windows Phone
                             if (doodad.EnemyLogics != null)
