@@ -678,14 +678,12 @@ namespace MideRo.Logics
                         // throws.
                         var matTagObj = model.Meshes[0].MeshParts[i].Tag;
                         string modelNameFullPath = assetName;
-                        // The folder is cut at the last backslash, so this assumes assetName was
-                        // built with a backslash separator; paths elsewhere use
-                        // Path.DirectorySeparatorChar, and with no backslash LastIndexOf returns
-                        // -1 and Substring throws. Example: "Models\Doodads\tree\tree" gives
-                        // "Models\Doodads\tree", then "Models\Doodads\tree\bark_NORM" for a Tag of
+                        // The folder is cut just after the last backslash or forward slash, keeping
+                        // that separator. Example: "Models\Doodads\tree\tree" gives
+                        // "Models\Doodads\tree\", then "Models\Doodads\tree\bark_NORM" for a Tag of
                         // "bark".
-                        modelNameFullPath = modelNameFullPath.Substring(0, modelNameFullPath.LastIndexOf('\\'));
-                        var norm = _content.Load<Texture2D>(modelNameFullPath + "\\" + matTagObj + "_NORM");
+                        modelNameFullPath = modelNameFullPath.Substring(0, modelNameFullPath.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+                        var norm = _content.Load<Texture2D>(modelNameFullPath + matTagObj + "_NORM");
                         textures[i].NormalMap = norm;
                         textures[i].Name = matTagObj.ToString();
                         var pow = LibraryOthers.GetTextureSpecularReflection(matTagObj.ToString(), this.TextureParamsHelpersRepository);
