@@ -23,7 +23,7 @@ namespace MideRo.Others.Milkshape
 			new VertexElement(32, VertexElementFormat.Vector2, VertexElementUsage.TextureCoordinate, 1),
 			new VertexElement(40, VertexElementFormat.Vector4, VertexElementUsage.BlendIndices, 0),
 			new VertexElement(56, VertexElementFormat.Vector4, VertexElementUsage.BlendWeight, 0),
-			new VertexElement(72, VertexElementFormat.Short4, VertexElementUsage.BlendIndices, 1),
+			new VertexElement(72, VertexElementFormat.Byte4, VertexElementUsage.BlendIndices, 1),
 		};
 
 	}
