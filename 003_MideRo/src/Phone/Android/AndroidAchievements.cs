@@ -315,7 +315,7 @@ namespace MideRo.Phone.Android
             }
 
             _resolving = false;
-            SignedOut = false;
+            SignedOut = true;
             _signingIn = false;
 
             if (OnSignInFailed != null)
@@ -336,6 +336,8 @@ namespace MideRo.Phone.Android
                 }
                 else
                 {
+                    _resolving = false;
+                    _signingIn = false;
                     if (OnSignInFailed != null)
                     {
                         OnSignInFailed(this, EventArgs.Empty);
