@@ -183,6 +183,7 @@ namespace MideRo.Phone
             // inside the small stick area.
             if (!touchState.Any())
                 _lastTimeJoyTouched = false;
+            bool joyTouchedBefore = _lastTimeJoyTouched;
 
             foreach (TouchLocation tl in touchState)
             {
@@ -195,7 +196,7 @@ namespace MideRo.Phone
                     if (Level.LevelKind != LevelKind.CutScene)
                     {
                         // While the stick is held, a wider area keeps it active
-                        if (_lastTimeJoyTouched)
+                        if (joyTouchedBefore)
                         {
                             // Wide zones: x 0..311, y 151..480. Up and Down share x, so a touch
                             // can hold two directions at once.
