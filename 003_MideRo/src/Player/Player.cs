@@ -2315,8 +2315,7 @@ namespace MideRo.Player
 
             if (Settings.PhoneType == PhoneType.Android)
             {
-                // On Android any exception makes it retry with no limit. A fault that keeps
-                // recurring recurses until the stack runs out.
+                // On Android an exception makes it retry once. A second failure is only logged.
                 ReboundRemovedItemsCratesAndroid();
             }
             else
@@ -2476,7 +2475,14 @@ namespace MideRo.Player
             catch (Exception)
             {
                 GameConsole.Instance.WriteLine("ERROR ReboundRemovedItemsCrates FIX");
-                ReboundRemovedItemsCratesAndroid();
+                try
+                {
+                    ReboundRemovedItemsCrates();
+                }
+                catch (Exception)
+                {
+                    GameConsole.Instance.WriteLine("ERROR ReboundRemovedItemsCrates FIX");
+                }
             }
         }
 
@@ -2983,6 +2989,8 @@ namespace MideRo.Player
                     }
                 }
             }
+
+            if (tile == null) return;
 
             //adjust speed for mountains
             if (!IsJumping && !tile.IsFloatingGround)
