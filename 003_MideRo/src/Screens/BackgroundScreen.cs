@@ -144,6 +144,16 @@ namespace MideRo.Screens
 			// Stops the logic before content unloads so no later Update runs it against released
 			// content.
 			StopLogic();
+			if (gameUpdateNonSync != null)
+			{
+				try
+				{
+					gameUpdateNonSync.Wait();
+				}
+				catch (AggregateException)
+				{
+				}
+			}
 			Content.Unload();
 			BasicUnload();
 		}
