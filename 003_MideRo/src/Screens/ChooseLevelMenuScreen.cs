@@ -379,13 +379,19 @@ namespace MideRo.Screens
 
         private int ValidateNextLevelId(ProfileInformationLocal info)
         {
-            // Unlike ValidatePrevLevelId there is no null check before the loop, so running past
-            // the last sequence number relies on the lookup returning metadata.
+            // The loop stops at the first sequence number without metadata, and the search then
+            // ends with -1.
             _currentLevelSequenceNumber++;
-            while (LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber( _currentLevelSequenceNumber).LevelKind == LevelKind.CutScene ||
-                LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber(_currentLevelSequenceNumber).LevelId == 8 && !info.IsBonusLevelUnlocked)
+            while (LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber(_currentLevelSequenceNumber) != null &&
+                (LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber( _currentLevelSequenceNumber).LevelKind == LevelKind.CutScene ||
+                LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber(_currentLevelSequenceNumber).LevelId == 8 && !info.IsBonusLevelUnlocked))
             {
                 _currentLevelSequenceNumber++;
+            }
+
+            if (LevelManager.Instance.GetLevelMetadataForLevelSequenceNumber(_currentLevelSequenceNumber) == null)
+            {
+                return -1;
             }
 
             if (ScreenManager.LevelData.Where(x => x.Item2.IsActive).Any(x => x.Item2.LevelSequenceNumber == _currentLevelSequenceNumber) == false)
