@@ -236,10 +236,9 @@ namespace MideRo.Screens.Manager
                     msCount, RenderTargetUsage.DiscardContents);
                 if (Settings.IsDepthOfFieldEnabled)
                 {
-                    // The depth target is made at device resolution while the scene target uses
-                    // render resolution, so the two can differ in size when render resolution is
-                    // lower.
-                    _depthTexture = new RenderTarget2D(GraphicsDevice, Settings.xDeviceRes , Settings.yDeviceRes , false, SurfaceFormat.Rg32, DepthFormat.Depth24Stencil8, msCount, RenderTargetUsage.DiscardContents);
+                    // The depth target is made at render resolution, the same size as the scene
+                    // target it is bound with.
+                    _depthTexture = new RenderTarget2D(GraphicsDevice, Settings.xRenderRes , Settings.yRenderRes , false, SurfaceFormat.Rg32, DepthFormat.Depth24Stencil8, msCount, RenderTargetUsage.DiscardContents);
                     _dofPostProcessor = new DofPostProcessor(GraphicsDevice, Content);
                 }
                 _postProcessingShader = new PostProcessingShader(Content, GraphicsDevice);
@@ -873,7 +872,7 @@ namespace MideRo.Screens.Manager
             // From here on the scene is drawn into the offscreen target whenever one exists,
             // matching the condition in DrawOthers that resolves it.
             _level.RenderShadowMap = true;
-            if (Settings.BloomLevel > 0 || Settings.PhoneType == PhoneType.Android)
+            if (Settings.BloomLevel > 0 || Settings.IsDepthOfFieldEnabled || Settings.PhoneType == PhoneType.Android)
             {
                 if (Settings.IsDepthOfFieldEnabled)
                 {
@@ -938,7 +937,7 @@ namespace MideRo.Screens.Manager
             
             // Resolves the offscreen scene through FXAA and then bloom. On Android,
             // FullSceneTexture is set to the final output for the caller to present.
-            if (Settings.BloomLevel > 0 || Settings.PhoneType == PhoneType.Android)
+            if (Settings.BloomLevel > 0 || Settings.IsDepthOfFieldEnabled || Settings.PhoneType == PhoneType.Android)
             {
                 GraphicsDevice.SetRenderTarget(null);
                 _fxaa.Draw(gameTime, _nonBloomSceneTexture);
@@ -981,7 +980,7 @@ namespace MideRo.Screens.Manager
             // Runs once. Cutscene music is started on the first update rather than at load time.
             if (_startPlayingCutSceneAudio)
             {
-                if(_level.LevelKind == LevelKind.CutScene)
+                if(_level.LevelKind == LevelKind.CutScene && _level.MusicMainTheme != null)
                 {
                     MediaPlayer.Play(_level.MusicMainTheme.Music);
                     if (!Settings.IsSoundEnabled)
@@ -1072,6 +1071,12 @@ namespace MideRo.Screens.Manager
                                                                pp.DepthStencilFormat,
                                                                msCount, RenderTargetUsage.DiscardContents);
                     _fxaa.UpdateRenderTargetResolution(xNewRes, yNewRes);
+                    if (_depthTexture != null)
+                    {
+                        _depthTexture.Dispose();
+                        _depthTexture = new RenderTarget2D(GraphicsDevice, xNewRes, yNewRes, false, SurfaceFormat.Rg32,
+                                                           DepthFormat.Depth24Stencil8, msCount, RenderTargetUsage.DiscardContents);
+                    }
                 }
                 else
                 {
