@@ -373,7 +373,7 @@ namespace MideRo.Screens.Manager
             }
 
             // If the bottom screen is not a RenderingGameScreen, screensAfterFirst is the whole
-            // list and fullSceneTexture stays null when the overlay pass draws it.
+            // list and fullSceneTexture stays null, so the overlay pass skips the scene copy.
             if (screensAfterFirst.Any())
             {
                 // A loading screen anywhere above the scene takes over the frame: only it is
@@ -397,9 +397,12 @@ namespace MideRo.Screens.Manager
                 // through areas no screen draws.
                 GraphicsDevice.Clear(Color.Transparent);
 
-                _spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
-                this.SpriteBatch.Draw(fullSceneTexture, new Rectangle(0, 0, Settings.xRes, Settings.yRes), Color.White);
-                _spriteBatch.End();
+                if (fullSceneTexture != null)
+                {
+                    _spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
+                    this.SpriteBatch.Draw(fullSceneTexture, new Rectangle(0, 0, Settings.xRes, Settings.yRes), Color.White);
+                    _spriteBatch.End();
+                }
 
                 foreach (GameScreen screen in screensAfterFirst)
                 {
