@@ -221,9 +221,9 @@ namespace MideRo.Screens
 			if (ForcedPosition == null)
 			{
 				int width = GetWidth(screen);
-				// Position X is the middle of the screen minus the full width, so the text ends at
-				// the center; Y stays as it was.
-				Position = new Vector2(Settings.xRes / 2 - width, Position.Y);
+				// Position X is the middle of the screen minus half the width, so the text is centered;
+				// Y stays as it was.
+				Position = new Vector2(Settings.xRes / 2 - width / 2, Position.Y);
 
 			}
 		}
