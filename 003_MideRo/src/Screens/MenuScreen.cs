@@ -228,7 +228,7 @@ namespace MideRo.Screens
                 {
                     ScreenManager.CurrentScreen = Screens.Game;
                 }
-                else if (ScreenManager.CurrentScreen == Screens.ChooseLevelBoth || ScreenManager.CurrentScreen == Screens.ChooseLevelLeft || ScreenManager.CurrentScreen == Screens.ChooseLevelRight || ScreenManager.CurrentScreen == Screens.Options)
+                else if (ScreenManager.CurrentScreen == Screens.ChooseLevelBoth || ScreenManager.CurrentScreen == Screens.ChooseLevelLeft || ScreenManager.CurrentScreen == Screens.ChooseLevelRight || ScreenManager.CurrentScreen == Screens.ChooseLevelSingle || ScreenManager.CurrentScreen == Screens.Options)
                 {
                     ScreenManager.CurrentScreen = Screens.MainMenu;
                     isTransitionToShowChooseScreen = true;
