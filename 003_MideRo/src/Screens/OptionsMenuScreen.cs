@@ -393,7 +393,9 @@ namespace MideRo.Screens
 
 		    _currentQuality = qualityLevel;
             SetMenuEntryText();
-			FixPositionsOfValues();
+			// Value positions are adjusted only once the layout has placed the entries.
+			if (_saveMenuEntry.ForcedPosition.HasValue)
+				FixPositionsOfValues();
 		}
 
 		private void qualityMenuEntry_Selected(object sender, PlayerIndexEventArgs e)
