@@ -47,8 +47,16 @@ namespace MideRo.Screens
             screenManager.CurrentScreen = Screens.Promotional;
             _screenManager = screenManager;
             string text = string.Empty;
-            XElement xelement1 = XElement.Parse(promoText);
-            foreach (XElement element1 in xelement1.Nodes())
+            XElement xelement1 = null;
+            try
+            {
+                xelement1 = XElement.Parse(promoText);
+            }
+            catch (System.Xml.XmlException)
+            {
+            }
+
+            foreach (XElement element1 in xelement1 != null ? xelement1.Nodes() : Enumerable.Empty<XNode>())
             {
                 if (element1.Name == "link")
                 {
