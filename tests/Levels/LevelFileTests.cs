@@ -91,6 +91,7 @@ namespace MideRo.Tests.Levels
             Assert.Equal((LevelKind.Regular, 1, 100), (level.LevelKind, level.Metadata.LevelId, level.TilesCount));
             Assert.Equal((3, 2, "grass", true), (level.StartingTile.X, level.StartingTile.Z, level.StartingTile.TextureSet.Name, level.StartingTile.PlayerCanStand));
             Assert.Equal(("transparent", false), (level.FindTile(0, 2).TextureSet.Name, level.FindTile(0, 2).PlayerCanStand));
+            Assert.Null(level.FindTile(20, 2)); // one column past the last, as the camera looks up from the last column
             Assert.Equal(new[] { (17, 1), (17, 2), (17, 3) }, level.FinishTiles.Select(t => (t.X, t.Z)));
             Assert.Equal(new[] { (8, 0), (13, 1) }, level.Tiles.Where(t => t.CheckPoint != null).Select(t => (t.X, t.CheckPoint.Value)).Distinct());
             Assert.Equal(new[] { (ItemKind.diamond, new Vector3(5.5f, 0.5f, -2.5f)), (ItemKind.diamond, new Vector3(9.5f, 0.5f, -2.5f)), (ItemKind.life, new Vector3(14.5f, 0.5f, -2.5f)) },

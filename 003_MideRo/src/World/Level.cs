@@ -1613,10 +1613,10 @@ namespace MideRo.World
             LevelTile lt = null;
             if (indx >= 0)
             {
-                lt = Tiles[indx];
+                lt = indx < Tiles.Length ? Tiles[indx] : null;
                 // The slot is accepted only if that tile really has these coordinates. Holes or an
                 // unsorted array make it miss.
-                if (lt.X == x && lt.Z == z)
+                if (lt != null && lt.X == x && lt.Z == z)
                 {
                     return lt;
                 }
