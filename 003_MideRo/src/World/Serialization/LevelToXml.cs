@@ -274,10 +274,9 @@ namespace MideRo.World.Serialization
                         writer.WriteStartElement("doodadsEditorIds");
                         foreach (int id in area.DoodEditorIdsToDisplay)
                         {
-                            // The ids are written as text one after another with no separator, so
-                            // 1 and 23 come out as "123". The reader cannot split them apart
-                            // again.
-                            writer.WriteString(id.ToString()); //id
+                            // Each id is written as its own "id" child element, so the reader can
+                            // tell them apart again.
+                            writer.WriteElementString("id", id.ToString()); //id
                         }
                         writer.WriteEndElement(); //doodadsEditorIds
                     }
