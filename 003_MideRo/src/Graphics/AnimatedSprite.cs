@@ -27,7 +27,7 @@ namespace MideRo.Graphics
         /// <summary>
         /// With no textures the frame count is zero.
         /// </summary>
-        public int Framecount => Textures?.Count ?? int.Parse("0");
+        public int Framecount => Textures?.Count ?? 0;
         public int Frame { get; set; }
         public float TotalElapsed { get; set; }
         public bool Paused { get; set; }

@@ -38,7 +38,7 @@ namespace MideRo.Graphics
 			get
 			{
 				// An absent frame list counts as zero frames.
-				return this.Textures == null ? int.Parse("0") : this.Textures.Count;
+				return this.Textures == null ? 0 : this.Textures.Count;
 			}
 		}
 		public int Frame { get; set; }
