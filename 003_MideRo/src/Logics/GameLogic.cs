@@ -938,15 +938,15 @@ namespace MideRo.Logics
 
                             if (Settings.WaterQuality > 1 && _player.DrawWaterSector)
                             {
-                                List<int> iotc = DoodIndexes;
+                                List<int> doodadIndexesForWater = DoodIndexes;
                                 // On the first run nothing has been published yet, so the freshly
                                 // staged list is read directly.
                                 if (_firstRun)
                                 {
-                                    iotc = _tmpDoodIndexes;
+                                    doodadIndexesForWater = _tmpDoodIndexes;
                                 }
 
-                                _level.Water.LevelDoodadsIndexesWaterToDraw = PrepareDoodadsToDrawForWater(_level.Water.LevelDoodadsIndexesWater, iotc);
+                                _level.Water.LevelDoodadsIndexesWaterToDraw = PrepareDoodadsToDrawForWater(_level.Water.LevelDoodadsIndexesWater, doodadIndexesForWater);
                             }
 
                             if (Settings.IsSmokeFireParticleSystemEnabled)

@@ -651,12 +651,12 @@ namespace MideRo.Logics
                     // repository indexes must follow that same flattened order.
                     if (Settings.IsPhone && textureSet.Diffuse == null && Instance.FbxWrongTexturesRepository.ContainsKey(assetName.ToLower()))
                     {
-                        var twtr = Instance.FbxWrongTexturesRepository[assetName.ToLower()];
+                        var wrongTextures = Instance.FbxWrongTexturesRepository[assetName.ToLower()];
                         // An index absent from IndexPathDictionary leaves Diffuse null; the set is
                         // still added so later indexes stay aligned with their effects.
-                        if (twtr.IndexPathDictionary.ContainsKey(textures.Count))
+                        if (wrongTextures.IndexPathDictionary.ContainsKey(textures.Count))
                         {
-                            string path = twtr.IndexPathDictionary[textures.Count];
+                            string path = wrongTextures.IndexPathDictionary[textures.Count];
                             textureSet.Diffuse = _content.Load<Texture2D>(path);
                         }
                     }                                  

@@ -113,13 +113,13 @@ namespace MideRo.Graphics.EnemyLifeBar
         /// </summary>
         public void Draw(GameTime gameTime)
         {
-            bool isFirstFrame = false;
+            bool barDrawn = false;
             _billboardEffect.CurrentTechnique = _billboardTechnique;
             if (_enemyLifebarElementBuffered != null)
             {
                 foreach (EnemyLifeBarElement particle in _enemyLifebarElementBuffered)
                 {
-                    if (!isFirstFrame)
+                    if (!barDrawn)
                     {
                         _device.BlendState = BlendState.AlphaBlend;
                         _device.DepthStencilState = DepthStencilState.Default;
@@ -149,11 +149,11 @@ namespace MideRo.Graphics.EnemyLifeBar
                         _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, NoTriangles);
                     }
 
-                    isFirstFrame = true;
+                    barDrawn = true;
                 }
 
                 // Blend state is set back to opaque once the last bar has been drawn.
-                if (isFirstFrame)
+                if (barDrawn)
                 {
                     _device.BlendState = BlendState.Opaque;
                 }

@@ -219,12 +219,12 @@ namespace MideRo.Logics.Enemies
                     // This is keyed by the unmodified ModelName, with "_LOD" still in it, unlike
                     // the scale lookup in the constructor. A model missing from the repository
                     // throws here.
-                    var asd = PersistedBetweenLevels.Instance.ModelsBoundingBoxesEnemyRepository[this._doodad.ModelName];
+                    var storedBox = PersistedBetweenLevels.Instance.ModelsBoundingBoxesEnemyRepository[this._doodad.ModelName];
 
                     // Only the two stored corners are transformed, then ordered on each axis so
                     // that min never ends up greater than max.
-                    var transformedMin = Vector3.Transform(asd.Min, worldMatrix);
-                    var transformedMax = Vector3.Transform(asd.Max, worldMatrix);
+                    var transformedMin = Vector3.Transform(storedBox.Min, worldMatrix);
+                    var transformedMax = Vector3.Transform(storedBox.Max, worldMatrix);
                     min = Vector3.Min(transformedMin, transformedMax);
                     max = Vector3.Max(transformedMin, transformedMax);
                 }
