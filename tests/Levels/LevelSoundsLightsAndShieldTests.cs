@@ -16,9 +16,9 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
 
-namespace MideRo.Tests.Renames
+namespace MideRo.Tests.Levels
 {
-    public class RenamedValuesTests
+    public class LevelSoundsLightsAndShieldTests
     {
         private class RecordingContent : ContentManager
         {
