@@ -144,16 +144,7 @@ namespace MideRo.Screens
 			// Stops the logic before content unloads so no later Update runs it against released
 			// content.
 			StopLogic();
-			if (gameUpdateNonSync != null)
-			{
-				try
-				{
-					gameUpdateNonSync.Wait();
-				}
-				catch (AggregateException)
-				{
-				}
-			}
+			WaitForNonSyncLogic();
 			Content.Unload();
 			BasicUnload();
 		}

@@ -252,13 +252,8 @@ namespace MideRo.Screens {
 
         public override void UnloadContent() {
             // Content is disposed and cleared here, so this screen cannot load content again
-            // afterwards. A background logic run still in progress is let finish first, as it
-            // uses this content.
-            try {
-                gameUpdateNonSync?.Wait();
-            }
-            catch (AggregateException) {
-            }
+            // afterwards.
+            WaitForNonSyncLogic();
             Content.Unload(); //explicit unload
             Content.Dispose();
             Content = null;

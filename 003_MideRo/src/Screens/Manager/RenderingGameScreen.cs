@@ -608,6 +608,21 @@ namespace MideRo.Screens.Manager
         }
 
         /// <summary>
+        /// Lets a background logic run still in progress finish, as it uses the screen's content;
+        /// its failure is not raised here.
+        /// </summary>
+        protected void WaitForNonSyncLogic()
+        {
+            try
+            {
+                gameUpdateNonSync?.Wait();
+            }
+            catch (AggregateException)
+            {
+            }
+        }
+
+        /// <summary>
         /// Disposes GPU resources in roughly the reverse order of loading. Models in the static
         /// ModelsOthers are also disposed, so they must be reloaded for the next level.
         /// </summary>
