@@ -144,7 +144,8 @@ namespace MideRo.Graphics
 		/// <summary>
 		/// Device and effect state is set only when done is false. The manager passes the previous
 		/// return value, so only the first particle in a frame sets it up. The rest reuse it and
-		/// change only the texture, scale and blend state.
+		/// change only the texture, scale and blend state. The manager sets opaque blending back
+		/// once all are drawn.
 		/// </summary>
 		public bool Draw(bool done)
 		{
@@ -170,10 +171,6 @@ namespace MideRo.Graphics
 				_device.SetVertexBuffer(this.VertexBuffer);
 				_device.Indices = Settings.Instance.IndexBuffer;
 				_device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, BillboardVerticesCount, 0, 2);
-			}
-			if (!done)
-			{
-				this._device.BlendState = BlendState.Opaque;
 			}
 			return true;
 		}

@@ -205,13 +205,13 @@ namespace MideRo.Graphics.ShieldParticles
                         _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, BillboardCount, 0, NoTriangles);
                     }
 
-                    // The blend state is set back to Opaque after the last particle has been
-                    // drawn.
-                    if (particleElement == _particleElements[_particleElements.Count - 1])
-                    {
-                        _device.BlendState = BlendState.Opaque;
-                    }
                     drawn = true;
+                }
+
+                // The blend state is set back to Opaque after the last particle has been drawn.
+                if (drawn)
+                {
+                    _device.BlendState = BlendState.Opaque;
                 }
             }
 
