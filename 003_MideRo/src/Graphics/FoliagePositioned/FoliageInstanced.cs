@@ -72,7 +72,6 @@ namespace MideRo.Graphics.FoliagePositioned
                 // With windAmount 0.5 and WindSpeed 4 the shader receives 2.
                 var windAmountNormal = _windAmount * WindSpeed;
 
-                _device.BlendState = BlendState.AlphaBlend;
                 _device.DepthStencilState = DepthStencilState.Default;
                 _device.RasterizerState = RasterizerState.CullNone;
                 _device.SamplerStates[0] = SamplerState.LinearClamp;

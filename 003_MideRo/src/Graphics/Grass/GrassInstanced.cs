@@ -52,7 +52,6 @@ namespace MideRo.Graphics.Grass {
                 // A small per-frame jitter in the range -0.01 to 0.01.
                 var random = ((float)_random.NextDouble() * 2.0f - 1.0f) / 100f;
                 var wind = _windAmount * WindSpeed;
-                _device.BlendState = BlendState.AlphaBlend;
                 _device.DepthStencilState = DepthStencilState.Default;
                 _device.RasterizerState = RasterizerState.CullNone;
                 _device.SamplerStates[0] = SamplerState.LinearClamp;
