@@ -75,8 +75,8 @@ namespace MideRo.Graphics
                     }
                     #endregion
 
-                    // The flag is only raised after the first mesh draws, so every effect of the
-                    // first mesh gets these values; effects of later meshes never do.
+                    // The flag is raised once the whole model has drawn, so every effect of every
+                    // mesh gets these values on the first draw.
                     if(!_areGpuConstParamsSet)
                     {
                         FogColorParameterList[effectCount].SetValue(lev.FogColor.Value);
@@ -125,9 +125,9 @@ namespace MideRo.Graphics
                     effectCount++;
                 }
                 mesh.Draw();
-
-                _areGpuConstParamsSet = true;
             }
+
+            _areGpuConstParamsSet = true;
         }
     }
 }
