@@ -81,6 +81,11 @@ namespace MideRo.Logics
         private bool _firstRun = true;
         private long _nonSyncThreadTime;
         /// <summary>
+        /// The sync half's answer to whether tiles and doodads need a refresh, which the non-sync
+        /// half reads instead of asking the camera a second time.
+        /// </summary>
+        private bool _needForUpdateTilesDoodadsVisible;
+        /// <summary>
         /// Written by the sync path and read by the non-sync path for grass and foliage. It stays
         /// null until the first tile pass, and the grass and foliage updates are skipped while it
         /// is null.
@@ -339,10 +344,10 @@ namespace MideRo.Logics
             List<int> doodIndexes = null;
             List<int> doodEnemyIndexes = null;
 
-            // The same condition is computed in UpdateGameLogicSync, so both halves agree on
-            // whether this frame is a refresh. They both flip the shared flag only on the sync
-            // side.
-            bool needForUpdateTilesDoodadsVisible = (ForceTilesObjectsUpdate || IsNeedForUpdateTilesDoodadsVisible(_cam) || CutSceneController.Instance.ForceUpdateTilesDoodads);
+            // The condition is taken as UpdateGameLogicSync last computed it, so both halves agree
+            // on whether this frame is a refresh: asking the camera again here would find the
+            // change already consumed. Only the sync side flips the shared flag.
+            bool needForUpdateTilesDoodadsVisible = _needForUpdateTilesDoodadsVisible;
             if (_level.Boss != null)
             {
                 needForUpdateTilesDoodadsVisible = needForUpdateTilesDoodadsVisible || BossController.Instance.ForceUpdateTilesDoodads;
@@ -354,9 +359,8 @@ namespace MideRo.Logics
             {
                 if (needForUpdateTilesDoodadsVisible)
                 {
-                    // This is the doodad half of the alternation. UpdateGameLogicSync flips
-                    // _prepareTilesDoodadsFlag after this runs, so it reads the value from before
-                    // the flip.
+                    // This is the doodad half of the alternation. It reads _prepareTilesDoodadsFlag
+                    // as the last sync refresh left it: false after a tile pass.
                     if (!_prepareTilesDoodadsFlag || _firstRun)
                     {
                         // When the tile under the player has a cached doodad list, it is reused
@@ -618,6 +622,9 @@ namespace MideRo.Logics
                 // matching the visibility gate above.
                 UpdateParticlesFromDictionary(gameTime, ref stats);
             }
+            // Handed to UpdateGameLogicNotSync only after this refresh has flipped
+            // _prepareTilesDoodadsFlag, so that half reads the two together.
+            _needForUpdateTilesDoodadsVisible = needForUpdateTilesDoodadsVisible;
 
             UpdateReflections();
 
