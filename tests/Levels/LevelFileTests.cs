@@ -5,7 +5,12 @@ using System.Linq;
 using System.Xml.Linq;
 using Android.App;
 using MideRo.FileManager;
+using MideRo.Graphics;
+using MideRo.Graphics.Abstract;
+using MideRo.Graphics.Crows;
+using MideRo.Graphics.ModelBase;
 using MideRo.Graphics.PostProcessing;
+using MideRo.Graphics.Water;
 using MideRo.Logics;
 using MideRo.Logics.Enemies;
 using MideRo.Others;
@@ -128,6 +133,41 @@ namespace MideRo.Tests.Levels
             Assert.All(run, t => Assert.True(t.PlayerCanStand));
             Assert.All(run.Where(t => t.Z == 0 || t.Z == level.LevelSize.Y - 1),
                 t => Assert.Contains(level.DeathPlaces, d => d.BoundingBox.Contains(t.BoundingBox) == ContainmentType.Contains));
+        }
+
+        [Fact]
+        public void WhileTheCameraMovesEachTilePassIsFollowedByADoodadPass()
+        {
+            var device = _device.GraphicsDevice;
+            Drawings.Load();
+            var level = Load(Shipped("ThePursuit.xml"));
+            level.SortTiles();
+            level.PrepareFloorInstanced(level.Tiles.Select(t => t.TextureSet.Name).Distinct()
+                .ToDictionary(name => name, name => new TextureSet { Diffuse = new Texture2D(device, 1, 1) }));
+            var cam = new Camera(device);
+            cam.UpdateCamera();
+            var player = new MideRo.Player.Player(Vector3.Zero);
+            player.SetStartingPosition(level);
+            var logic = new GameLogic(cam, level, player, null,
+                new ParticlesManager(new BasicEffect(device), cam, device, new ContentManager(_device.ScreenManager.Game.Services, "Content")),
+                null, null, null, null, _device.ScreenManager, new List<IParticles2D>(), null, new WaterThreadedDrawCalls(level, cam, player, null, 1),
+                new CrowSystem(new BasicModel(), new BasicModel()), null, null);
+            var gameTime = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(16));
+            cam.CameraPositionDesired = cam.CameraPosition + new Vector3(10, 0, 0);
+            List<int> published = null;
+
+            for (int frame = 0; frame < 3; frame++)
+            {
+                // The camera is on its way, a step a frame, and the sync half asks first, as in the menu's background.
+                cam.CameraPosition += new Vector3(0.1f, 0, 0);
+                published = logic.DoodIndexes;
+                logic.UpdateGameLogicSync(gameTime, false);
+                logic.UpdateGameLogicNotSync(gameTime, false);
+            }
+
+            // The refreshes alternate the tile pass and the item pass; the third frame's is a tile pass, which the
+            // doodad pass follows with a list of its own.
+            Assert.NotSame(published, logic.DoodIndexes);
         }
 
         private static IEnumerable<string> Describe(Level level)
